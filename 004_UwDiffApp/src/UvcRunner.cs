@@ -20,7 +20,7 @@ internal static partial class UvcRunner
     // 標準出力・標準エラーを差し替えて UvcCli.Run を呼ぶので、並べて動かすと混ざる。一度に 1 本だけ通す
     private static readonly SemaphoreSlim s_one = new(1, 1);
 
-    public static async Task<UvdRunner.Outcome> RunAsync(string[] args, Action<double>? progress)
+    public static async Task<UvdRunner.Outcome> RunAsync(string[] args, Action<double>? progress = null)
     {
         // Waits for the single slot; the outer finally releases it even when the run throws.
         await s_one.WaitAsync();

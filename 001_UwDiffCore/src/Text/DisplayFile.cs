@@ -10,7 +10,6 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using UwView.Core.Documents;
-using UwView.Core.Text;
 
 namespace UwDiff.Core.Text;
 

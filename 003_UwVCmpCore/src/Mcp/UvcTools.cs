@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using UwView.Formats;
 using UwView.Pro.Core.Mcp;
 
 namespace UwVCmp.Core.Mcp;

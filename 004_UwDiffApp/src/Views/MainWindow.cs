@@ -4,7 +4,7 @@
  */
 namespace UwDiff.App.Views
 {
-    public enum RowKind { Same, Changed, Deleted, Inserted, Fold }
+    public enum RowKind { Same, Changed, Deleted, Inserted, Fold, Added = Inserted, Removed = Deleted, Modified = Changed }
 }
 
 namespace UwDiff.App

@@ -97,7 +97,7 @@ public sealed class TextRowView : Grid
             // Runs of the other side's kind are skipped, and the clamp keeps a run from reading
             // past the text. For example, old "abc" with runs Same 1, Delete 1, Insert 1, Same 1
             // yields "a", a highlighted "b", then "c".
-            if (r.Kind != EditKind.Same && r.Kind != mine) continue;
+            if (r.Kind != EditKind.Equal && r.Kind != mine) continue;
             int end = System.Math.Min(r.Count, s.Length - ptr);
             if (end <= 0) break;
             var run = new Run(s.Substring(ptr, end));

@@ -1,0 +1,34 @@
+/*
+ * The start of the UwVCmp app: the crash log first, then the saved language, then the check that a
+ * window can be shown at all, and only then the Avalonia start, wrapped so that failures are
+ * written to the crash log and a missing screen library gets a plain message.
+ */
+using Avalonia;
+using UwVCmp.Core;
+
+namespace UwDiff.App;
+
+internal static class Program
+{
+    [STAThread]
+    static int Main(string[] args)
+    {
+        CrashLog.Install(Loc.SettingsFolder, B.Name, B.Version);
+        Loc.Load();
+        if (StartCheck.Run(B.Name, B.Cli) is { } code) return code;
+        App.StartArgs = args;
+        UvcRunner.Environment = new UvcEnvironment();
+        try
+        {
+            return CrashLog.Run(() => BuildAvaloniaApp().StartWithClassicDesktopLifetime(args));
+        }
+        catch (Exception e) when (StartCheck.MissingLibrary(e) is { } detail)
+        {
+            Console.Error.WriteLine(StartCheck.MissingLibraryMessage(B.Name, B.Cli, Loc.Ja, detail));
+            return 1;
+        }
+    }
+
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>().UsePlatformDetect().WithInterFont().LogToTrace();
+}
