@@ -1,27 +1,7 @@
 /*
- * Windows and the AI tool set-up that the menus open (placeholders until issue 10).
+ * Sets up uvc's MCP server and skill in AI tools (placeholder until issue 10).
  */
-using Avalonia.Controls;
-
 namespace UwDiff.App;
-
-public static class AboutWindow
-{
-    public static Task ShowAsync(Window owner) => throw new NotImplementedException("issue 10");
-}
-
-public sealed class SettingsWindow : Window
-{
-    public SettingsWindow(int tab) => throw new NotImplementedException("issue 10");
-
-    public static string McpMenuText => L.T("MCP の設定…", "MCP Setup…");
-}
-
-public sealed class McpManualWindow : Window
-{
-    public McpManualWindow(string command, string appName, List<string> folders, Func<string, string, string> T)
-        => throw new NotImplementedException("issue 10");
-}
 
 public sealed class AiToolSetup
 {
