@@ -28,20 +28,21 @@ public static class TextEncodings
         return EucErrors(head, whole) == 0 ? FileEncoding.EucJp : FileEncoding.Cp932;
     }
 
-    /// <summary>BOM-less UTF-16: most ASCII characters leave a zero byte on one side of each pair.</summary>
+    /// <summary>
+    /// BOM-less UTF-16: text in other encodings has no NUL bytes, while in UTF-16 every ASCII
+    /// character (newlines included) leaves one, nearly always on the same side of its pair.
+    /// </summary>
     static FileEncoding? Utf16Order(ReadOnlySpan<byte> head)
     {
         int pairs = Math.Min(head.Length, 1 << 16) / 2, even = 0, odd = 0;
-        if (pairs < 2) return null;
         for (int i = 0; i < pairs * 2; i += 2)
         {
             if (head[i] == 0) even++;
             if (head[i + 1] == 0) odd++;
         }
-        // Text in other encodings has no NUL bytes at all; UTF-16 of mostly ASCII text has one in
-        // almost every pair, and Japanese UTF-16 still has some.
-        if (odd * 10 >= pairs * 3 && even * 20 < pairs) return FileEncoding.Utf16Le;
-        if (even * 10 >= pairs * 3 && odd * 20 < pairs) return FileEncoding.Utf16Be;
+        if ((even + odd) * 200 < pairs) return null;
+        if (odd > 4 * even) return FileEncoding.Utf16Le;
+        if (even > 4 * odd) return FileEncoding.Utf16Be;
         return null;
     }
 
