@@ -124,6 +124,7 @@ public sealed class MainWindow : Window
 
         var top = new StackPanel();
         top.Children.Add(_menuBar);
+        top.Children.Add(new SupportBanner());
         top.Children.Add(Tint.BandOf(grid, "Uvc_Band", new(0, 0, 0, 1)));
         top.Children.Add(Tint.BandOf(new StackPanel { Children = { options, _progress } }, "Uvc_Soft", new(0, 0, 0, 1)));
 
