@@ -23,8 +23,8 @@ public static class UvcPolarConfig
     /// <summary>Whether the organisation id has been filled in.</summary>
     public static bool IsConfigured => false;
 
-    /// <summary>Days a record keeps unlocking after its last successful online check.</summary>
-    public const int OfflineGraceDays = 14;
+    /// <summary>Days a record keeps unlocking after its last successful online check: the licence library decides it, this build shows it.</summary>
+    public const int OfflineGraceDays = LicenseDecision.OfflineGraceDays;
 
     /// <summary>Keys of this product start with UVC-; anything else is another product's key or a typo.</summary>
     public static bool PrefixMismatch(string key) => !key.Trim().StartsWith("UVC-", StringComparison.OrdinalIgnoreCase);
