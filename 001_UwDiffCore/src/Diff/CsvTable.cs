@@ -39,23 +39,20 @@ internal sealed class CsvTable
             int start = pos;
             pos = Scan(start, fields, out int end);
             if (end == start) continue;
-            var row = new RowRef { Start = start, Length = end - start };
             if (!header)
             {
                 header = true;
-                HeaderRow = row;
                 Header = fields.Select(f => Value(f.Start, f.Length)).ToArray();
                 QuotesAll = quotes && fields.All(f => f.Length > 0 && _data[f.Start] == '"');
                 LineEnd = end < _length && _data[end] == '\r' ? "\r\n" : "\n";
             }
-            else _rows.Add(row);
+            else _rows.Add(new RowRef { Start = start, Length = end - start });
         }
     }
 
     public byte Delimiter { get; }
     public bool Quotes { get; }
     public string[] Header { get; }
-    public RowRef HeaderRow { get; }
     /// <summary>Every header field is quoted, so rows written into this table quote every field.</summary>
     public bool QuotesAll { get; }
     /// <summary>The header line's line end, used for rows written into this table.</summary>
@@ -223,7 +220,7 @@ internal sealed class CsvTable
                 {
                     row.KeyStart = start;
                     row.KeyLength = length;
-                    row.KeyQuoted = Quotes && length > 1 && _data[start] == '"' && _data[start + length - 1] == '"';
+                    row.KeyQuoted = Quotes && length > 0 && _data[start] == '"';
                 }
                 if (_scratch.Length < length) _scratch = new byte[length * 2];
                 h = Mix(k == 0 ? h : Mix(h, [0x1F]), _scratch.AsSpan(0, Unquote(_data.AsSpan(start, length), _scratch)));
@@ -242,10 +239,9 @@ internal sealed class CsvTable
             _first[hash] = r;
             return;
         }
-        var keys = Keys(r);
         while (true)
         {
-            if (Keys(g).AsSpan().SequenceEqual(keys))
+            if (SameKey(g, this, r))
             {
                 _nextSame[_last[g]] = r;
                 _last[g] = r;
@@ -278,16 +274,28 @@ internal sealed class CsvTable
         return h;
     }
 
-    /// <summary>The first row with these key values, or -1; NextSame gives the others in order.</summary>
-    public int Find(ulong hash, IReadOnlyList<string> keys)
+    /// <summary>The first row whose key has the hash and passes same, or -1; NextSame gives the others in order.</summary>
+    public int Find(ulong hash, Func<int, bool> same)
     {
-        var wanted = keys.ToArray();
         for (int g = _first.TryGetValue(hash, out int f) ? f : -1; g >= 0; g = _nextKey[g])
-            if (Keys(g).AsSpan().SequenceEqual(wanted)) return g;
+            if (same(g)) return g;
         return -1;
     }
 
-    public int Find(IReadOnlyList<string> keys) => Find(Hash(keys), keys);
+    /// <summary>The first row with these key values, or -1.</summary>
+    public int Find(IReadOnlyList<string> keys) => Find(Hash(keys), g => Keys(g).AsSpan().SequenceEqual(keys.ToArray()));
+
+    /// <summary>The first row with the key of other's row, or -1.</summary>
+    public int Find(CsvTable other, int row) => Find(other._rows[row].KeyHash, g => SameKey(g, other, row));
+
+    /// <summary>Whether a row's key equals the key of other's row (an unquoted single key by its bytes).</summary>
+    bool SameKey(int row, CsvTable other, int otherRow)
+    {
+        RowRef a = _rows[row], b = other._rows[otherRow];
+        if (KeyColumns.Length == 1 && !a.KeyQuoted && !b.KeyQuoted)
+            return Bytes(a.KeyStart, a.KeyLength).SequenceEqual(other.Bytes(b.KeyStart, b.KeyLength));
+        return Keys(row).AsSpan().SequenceEqual(other.Keys(otherRow));
+    }
 
     /// <summary>The next row after row whose key is the same, or -1.</summary>
     public int NextSame(int row) => _nextSame[row];

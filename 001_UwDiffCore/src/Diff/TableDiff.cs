@@ -37,7 +37,7 @@ internal sealed class TableDiff
         _matched = new bool[@new.Count];
         for (int j = 0; j < @new.Count; j++)
         {
-            int g = old.Find(@new[j].KeyHash, @new.Keys(j));
+            int g = old.Find(@new, j);
             if (g < 0 || free[g] < 0) continue;
             int i = free[g];
             free[g] = old.NextSame(i);

@@ -134,7 +134,7 @@ internal static class ApplyCommand
         for (int n = 0; n < neu.Count; n++)
         {
             anchors[n] = last;
-            if (old.Find(neu[n].KeyHash, neu.Keys(n)) is var r and >= 0) last = r;
+            if (old.Find(neu, n) is var r and >= 0) last = r;
         }
         return anchors;
     }
