@@ -133,6 +133,11 @@ public sealed class DocumentInputTests
         var b = Xlsx(t, "b.xlsx", Shared, ("Sheet1", rows));
         Assert.Equal(1, Uvc.Run(a, b, "-o", t["d.diff"]).Code);
         Assert.EndsWith("\n id\tname\n 1\tりんご\n+2.5\t\"a\tb \"\"q\"\"\"\n+3\tTRUE\n", File.ReadAllText(t["d.diff"]));
+        // The sheet compares as a table by its key column.
+        var table = Uvc.Run(a, b, "-key", "id");
+        Assert.Equal(1, table.Code);
+        Assert.Contains("旧 1 行（Excel・UTF-8・区切り タブ）／新 3 行", table.Out);
+        Assert.Contains("追加 2 行／削除 0 行", table.Out);
         // -raw keeps the empty row 3, so line N is row N.
         Assert.Contains("新 5 行（Excel・UTF-8）", Uvc.Run(a, b, "-raw").Out);
         // Several sheets: each sheet's rows follow a line with its name.
