@@ -46,6 +46,9 @@ public sealed class UnifiedDiffWriter : ITextDiffSink, IDisposable
 
     readonly byte[] _header;
 
+    /// <summary>Lines before the inputs' first line, for inputs that start partway into their text; added to the hunk headers.</summary>
+    public long LineOffset { get; init; }
+
     /// <summary>Hunks written so far.</summary>
     public long Hunks { get; private set; }
 
@@ -148,7 +151,7 @@ public sealed class UnifiedDiffWriter : ITextDiffSink, IDisposable
             _headerDone = true;
         }
         // A side with no lines in the hunk is numbered by the line before it, as diff does.
-        long os = _oldCount == 0 ? _hunkOld - 1 : _hunkOld, ns = _newCount == 0 ? _hunkNew - 1 : _hunkNew;
+        long os = (_oldCount == 0 ? _hunkOld - 1 : _hunkOld) + LineOffset, ns = (_newCount == 0 ? _hunkNew - 1 : _hunkNew) + LineOffset;
         _out.Write(Encoding.ASCII.GetBytes($"@@ -{os},{_oldCount} +{ns},{_newCount} @@\n"));
         _body.Position = 0;
         _body.CopyTo(_out);
