@@ -1,0 +1,188 @@
+/*
+ * uvc mcp as an AI client drives it: JSON-RPC lines through in-memory streams into UvcCli.Run
+ * behind the licence check, then the tools (compare, summary, changes and paging through
+ * uvc_next) and the rules of refusal (allowed folders, arguments, licence).
+ */
+using System.Text;
+using System.Text.Json.Nodes;
+using UwVCmp.Core;
+
+namespace UwVCmp.Tests;
+
+public sealed class McpTests
+{
+    static (int Code, List<JsonObject> Replies, string Out, string Err) Serve(string data, string[] argv, params string[] lines)
+        => Serve(data, true, argv, lines);
+
+    static (int Code, List<JsonObject> Replies, string Out, string Err) Serve(string data, bool licensed, string[] argv, params string[] lines)
+    {
+        var output = new MemoryStream();
+        var env = new UvcEnvironment
+        {
+            Licensed = () => licensed,
+            RevalidateLicense = () => { },
+            DataFolder = data,
+            NoDisplay = true,
+            StdIn = new MemoryStream(Encoding.UTF8.GetBytes(string.Join("\n", lines) + "\n")),
+            StdOut = output,
+        };
+        var (code, _, err) = Uvc.Run(env, ["mcp", .. argv]);
+        var text = Encoding.UTF8.GetString(output.ToArray());
+        var replies = text.StartsWith('{') ? text.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => (JsonObject)JsonNode.Parse(l)!).ToList() : [];
+        return (code, replies, text, err);
+    }
+
+    static string Request(int id, string method, JsonObject? parameters = null)
+        => new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = method, ["params"] = parameters }.ToJsonString();
+
+    static string Call(string tool, JsonObject args, int id = 1) => Request(id, "tools/call", new JsonObject { ["name"] = tool, ["arguments"] = args });
+
+    /// <summary>One tool call in its own server run: the result (content, structuredContent, isError).</summary>
+    static JsonObject Tool(TempDir t, string tool, JsonObject args, bool licensed = true, params string[] argv)
+        => (JsonObject)Serve(t["data"], licensed, ["--allow", t["in"], .. argv], Call(tool, args)).Replies.Single()["result"]!;
+
+    static JsonObject Envelope(TempDir t, string tool, JsonObject args, params string[] argv)
+        => (JsonObject)Tool(t, tool, args, true, argv)["structuredContent"]!;
+
+    [Fact]
+    public void ServerAnswersTheProtocolAndGoesOnAfterBadMessages()
+    {
+        using var t = new TempDir();
+        Directory.CreateDirectory(t["in"]);
+        var (code, replies, _, _) = Serve(t["data"], ["--allow", t["in"]],
+            Request(1, "initialize", new JsonObject { ["protocolVersion"] = "2025-03-26", ["capabilities"] = new JsonObject() }),
+            "{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}",
+            Request(2, "ping"),
+            Request(3, "tools/list"),
+            "not json",
+            "{\"id\":4,\"method\":\"ping\"}",
+            Request(5, "nope"),
+            Call("uvc_nope", new JsonObject(), 6),
+            Request(7, "ping"));
+        Assert.Equal(0, code);
+        Assert.Equal(["1", "2", "3", "", "4", "5", "6", "7"], replies.Select(r => r["id"]?.ToJsonString() ?? ""));
+
+        var init = replies[0]["result"]!;
+        Assert.Equal("2025-03-26", (string)init["protocolVersion"]!);
+        Assert.Equal(("uvc", "UwVCmp（uvc）", UvcCli.Version), ((string)init["serverInfo"]!["name"]!, (string)init["serverInfo"]!["title"]!, (string)init["serverInfo"]!["version"]!));
+        Assert.StartsWith("UwVCmp（uvc）で、2 つのファイル", (string)init["instructions"]!);
+        Assert.NotNull(init["capabilities"]!["tools"]);
+        Assert.Equal("{}", replies[1]["result"]!.ToJsonString());
+
+        var tools = replies[2]["result"]!["tools"]!.AsArray();
+        Assert.Equal(["uvc_compare", "uvc_summary", "uvc_changes", "uvc_next"], tools.Select(x => (string)x!["name"]!));
+        Assert.Equal([false, true, true, true], tools.Select(x => (bool)x!["annotations"]!["readOnlyHint"]!));
+        Assert.Equal(["old", "new"], tools[0]!["inputSchema"]!["required"]!.AsArray().Select(x => (string)x!));
+
+        Assert.Equal([-32700, -32600, -32601, -32602], replies.Skip(3).Take(4).Select(r => (int)r["error"]!["code"]!));
+        Assert.NotNull(replies[7]["result"]);
+    }
+
+    [Fact]
+    public void CompareSummarizeAndPageThroughTheChangesOfATextPair()
+    {
+        using var t = new TempDir();
+        var a = t.Write("in/a.txt", string.Concat(Enumerable.Range(1, 60).Select(i => $"line {i}\n")));
+        var b = t.Write("in/b.txt", string.Concat(Enumerable.Range(1, 60).Select(i => i % 10 == 5 ? $"line {i}x\n" : $"line {i}\n")));
+
+        var compare = Tool(t, "uvc_compare", new JsonObject { ["old"] = a, ["new"] = b });
+        Assert.False((bool)compare["isError"]!);
+        var o = compare["structuredContent"]!;
+        var id = (string)o["compareId"]!;
+        Assert.Equal(("ok", "text", a, false), ((string)o["status"]!, (string)o["mode"]!, (string)o["old"]!, (bool)o["reused"]!));
+        Assert.Equal("{\"same\":false,\"oldLines\":60,\"newLines\":60,\"addedLines\":6,\"deletedLines\":6,\"changedPlaces\":6,\"sameLines\":54}", o["summary"]!.ToJsonString());
+        Assert.Equal("{}", o["warnings"]!.ToJsonString());
+        Assert.Equal($"比較 ID {id}（比べました）: 追加 6 行・削除 6 行・変更の箇所 6。", (string)compare["content"]![0]!["text"]!);
+        Assert.True((bool)Envelope(t, "uvc_compare", new JsonObject { ["old"] = a, ["new"] = b })["reused"]!);
+
+        var summary = Envelope(t, "uvc_summary", new JsonObject { ["compareId"] = id });
+        Assert.Equal("[{\"group\":\"added\",\"count\":6},{\"group\":\"deleted\",\"count\":6}]", summary["groups"]!.ToJsonString());
+        Assert.Equal(6, (int)summary["hunks"]!);
+
+        // --max-lines 2 caps each page; the cursor carries the filter and the next offset.
+        var args = new JsonObject { ["compareId"] = id, ["filter"] = new JsonObject { ["kind"] = "added" }, ["limit"] = 50 };
+        var page = Envelope(t, "uvc_changes", args, "--max-lines", "2");
+        Assert.Equal((6, 2, 2), ((int)page["total"]!, (int)page["returned"]!, (int)page["nextOffset"]!));
+        var seen = new List<string>();
+        for (var pages = 1; ; pages++)
+        {
+            seen.AddRange(page["items"]!.AsArray().SelectMany(i => i!["lines"]!.AsArray()).Select(l => $"{l!["op"]} {l["newLine"]} {l["text"]}"));
+            if (page["nextCursor"] is not { } cursor)
+            {
+                Assert.Equal(3, pages);
+                break;
+            }
+            page = Envelope(t, "uvc_next", new JsonObject { ["cursor"] = (string)cursor! }, "--max-lines", "2");
+            Assert.Equal("uvc_changes", (string)page["tool"]!);
+        }
+        Assert.Equal(new[] { 5, 15, 25, 35, 45, 55 }.Select(i => $"added {i} line {i}x"), seen);
+    }
+
+    [Fact]
+    public void RefusalsGiveTheirStatusAndTheServerGoesOn()
+    {
+        using var t = new TempDir();
+        var a = t.Write("in/a.txt", "x\n");
+        var b = t.Write("in/b.csv", "id,v\n1,2\n");
+        var outside = t.Write("out/o.txt", "secret\n");
+        File.CreateSymbolicLink(t["in/link.txt"], outside);
+        File.CreateSymbolicLink(t["in/inner.txt"], a);
+        (string Status, string Error, JsonNode? Missing) Refused(string tool, JsonObject args)
+        {
+            var result = Tool(t, tool, args);
+            Assert.True((bool)result["isError"]!);
+            var e = result["structuredContent"]!;
+            return ((string)e["status"]!, (string)e["error"]!, e["missing"]);
+        }
+
+        Assert.Equal("ok", (string)Envelope(t, "uvc_compare", new JsonObject { ["old"] = t["in/inner.txt"], ["new"] = a })["status"]!);
+        foreach (var path in new[] { outside, t["in/link.txt"], "in/a.txt", t["in/../out/o.txt"] })
+        {
+            var (status, error, _) = Refused("uvc_compare", new JsonObject { ["old"] = path, ["new"] = a });
+            Assert.Equal("invalid_input", status);
+            Assert.Contains(t["in"], error);
+        }
+        Assert.Contains("知らない引数です: bogus", Refused("uvc_compare", new JsonObject { ["old"] = a, ["new"] = a, ["bogus"] = 1 }).Error);
+        Assert.Equal("invalid_input", Refused("uvc_compare", new JsonObject { ["old"] = a, ["new"] = a, ["keys"] = "id" }).Status);
+        var noKeys = Refused("uvc_compare", new JsonObject { ["old"] = b, ["new"] = b, ["mode"] = "table" });
+        Assert.Equal(("missing_parameters", "[\"keys\"]"), (noKeys.Status, noKeys.Missing!.ToJsonString()));
+        Assert.Equal("missing_parameters", Refused("uvc_compare", new JsonObject { ["new"] = a }).Status);
+
+        var cursor = new JsonObject();
+        UwView.Pro.Core.Mcp.McpCursor.Attach(cursor, "uvc_compare", new JsonObject { ["old"] = outside, ["new"] = a });
+        foreach (var bad in new[] { "zzz", (string)cursor["nextCursor"]! })
+            Assert.Contains("cursor が読めません", Refused("uvc_next", new JsonObject { ["cursor"] = bad }).Error);
+
+        foreach (var tool in new[] { "uvc_compare", "uvc_summary", "uvc_changes", "uvc_next" })
+        {
+            var result = Tool(t, tool, new JsonObject(), licensed: false);
+            Assert.Equal("license_required", (string)result["structuredContent"]!["status"]!);
+            Assert.StartsWith("ライセンスが要ります: ", (string)result["content"]![0]!["text"]!);
+        }
+    }
+
+    [Fact]
+    public void McpNeedsAllowedFoldersAndPrintsItsHelp()
+    {
+        using var t = new TempDir();
+        var none = Serve(t["data"], []);
+        Assert.Equal(2, none.Code);
+        Assert.Contains("--allow <フォルダ> で渡してください", none.Err);
+        var missing = Serve(t["data"], ["--allow", t["nowhere"]]);
+        Assert.Equal(2, missing.Code);
+        Assert.Contains("許可フォルダが見つかりません", missing.Err);
+
+        var help = Serve(t["data"], ["--help"]);
+        Assert.Equal(0, help.Code);
+        Assert.StartsWith("uvc mcp — AI", help.Out);
+
+        // The allow file: comments and blank lines skipped, folders that are gone reported.
+        Directory.CreateDirectory(t["in"]);
+        var a = t.Write("in/a.txt", "x\n");
+        var list = t.Write("allow", $"# folders\n\n{t["gone"]}\n{t["in"]}\n");
+        var served = Serve(t["data"], ["--allow-file", list], Call("uvc_compare", new JsonObject { ["old"] = a, ["new"] = a }));
+        Assert.Equal(0, served.Code);
+        Assert.Contains("許可フォルダが見つからないので飛ばします: " + t["gone"], served.Err);
+        Assert.Equal("ok", (string)served.Replies.Single()["result"]!["structuredContent"]!["status"]!);
+    }
+}
