@@ -118,6 +118,65 @@ public sealed class McpTests
         Assert.Equal(new[] { 5, 15, 25, 35, 45, 55 }.Select(i => $"added {i} line {i}x"), seen);
     }
 
+    /// <summary>A product table: A01 +30%, A02 −5% and stock, B01 from 0, B02 not a number, C02 deleted, D01 added twice (a duplicate key).</summary>
+    static string CompareTable(TempDir t)
+    {
+        var a = t.Write("in/old.csv", "code,name,price,stock\nA01,apple,100,5\nA02,apricot,200,3\nB01,banana,0,7\nB02,blueberry,50,1\nC01,cherry,300,2\nC02,citron,80,9\n");
+        var b = t.Write("in/new.csv", "code,name,price,stock\nA01,apple,130,5\nA02,apricot,190,4\nB01,banana,20,7\nB02,blueberry,n/a,1\nC01,cherry,300,2\nD01,date,90,1\nD01,date,91,1\n");
+        var o = Envelope(t, "uvc_compare", new JsonObject { ["old"] = a, ["new"] = b, ["keys"] = new JsonArray("code"), ["numericColumns"] = new JsonArray("price") });
+        Assert.Equal("table", (string)o["mode"]!);
+        Assert.Equal("{\"same\":false,\"oldRows\":6,\"newRows\":7,\"addedRows\":2,\"deletedRows\":1,\"changedRows\":4,\"changedCells\":5,\"sameRows\":1}", o["summary"]!.ToJsonString());
+        Assert.Equal("{\"duplicateKeys\":{\"old\":0,\"new\":1}}", o["warnings"]!.ToJsonString());
+        return (string)o["compareId"]!;
+    }
+
+    [Fact]
+    public void TableComparisonIsSummarizedByKindColumnAndKeyPrefixWithThresholds()
+    {
+        using var t = new TempDir();
+        var id = CompareTable(t);
+        string Groups(string groupBy) => Envelope(t, "uvc_summary", new JsonObject { ["compareId"] = id, ["groupBy"] = groupBy })["groups"]!.ToJsonString();
+
+        Assert.Equal("[{\"group\":\"price\",\"changedCells\":4},{\"group\":\"stock\",\"changedCells\":1}]", Groups("column"));
+        Assert.Equal("[{\"group\":\"A\",\"added\":0,\"deleted\":0,\"changedCells\":3,\"total\":3},{\"group\":\"B\",\"added\":0,\"deleted\":0,\"changedCells\":2,\"total\":2},"
+            + "{\"group\":\"D\",\"added\":2,\"deleted\":0,\"changedCells\":0,\"total\":2},{\"group\":\"C\",\"added\":0,\"deleted\":1,\"changedCells\":0,\"total\":1}]", Groups("keyPrefix:code:1"));
+
+        var s = Envelope(t, "uvc_summary", new JsonObject { ["compareId"] = id, ["thresholds"] = new JsonArray(new JsonObject { ["column"] = "price", ["changePercent"] = 20 }) });
+        Assert.Equal("[{\"group\":\"added\",\"count\":2},{\"group\":\"deleted\",\"count\":1},{\"group\":\"changed\",\"count\":5,\"rows\":4}]", s["groups"]!.ToJsonString());
+        Assert.Equal("[{\"column\":\"price\",\"changePercent\":20,\"count\":1,\"top\":[{\"kind\":\"changed\",\"key\":{\"code\":\"A01\"},\"column\":\"price\",\"old\":\"100\",\"new\":\"130\",\"changePercent\":30}]}]",
+            s["thresholds"]!.ToJsonString());
+        Assert.Equal((1, 1, 1), ((int)s["needsReview"]!["oldValueZero"]!["count"]!, (int)s["needsReview"]!["notNumeric"]!["count"]!, (int)s["needsReview"]!["duplicateKeys"]!["new"]!));
+
+        // Groups past top go on through the cursor.
+        var first = Envelope(t, "uvc_summary", new JsonObject { ["compareId"] = id, ["groupBy"] = "keyPrefix:code:1", ["top"] = 3 });
+        var rest = Envelope(t, "uvc_next", new JsonObject { ["cursor"] = (string)first["nextCursor"]! });
+        Assert.Equal((3, "C", false), (first["groups"]!.AsArray().Count, (string)rest["groups"]![0]!["group"]!, rest.ContainsKey("nextCursor")));
+    }
+
+    [Fact]
+    public void TableChangesAreFilteredAndPaged()
+    {
+        using var t = new TempDir();
+        var id = CompareTable(t);
+        string Keys(JsonObject page) => string.Join(" ", page["items"]!.AsArray().Select(i => $"{i!["kind"]}:{i["key"]!["code"]}:{i["column"]}:{i["changePercent"] ?? i["reason"]}"));
+        JsonObject Changes(JsonObject filter, int? limit = null)
+        {
+            var args = new JsonObject { ["compareId"] = id, ["filter"] = filter };
+            if (limit is { } l) args["limit"] = l;
+            return Envelope(t, "uvc_changes", args);
+        }
+
+        var price = Changes(new JsonObject { ["column"] = "price" }, limit: 3);
+        Assert.Equal(("changed:A01:price:30 changed:A02:price:-5 changed:B01:price:", 4, 3), (Keys(price), (int)price["total"]!, (int)price["nextOffset"]!));
+        var next = Envelope(t, "uvc_next", new JsonObject { ["cursor"] = (string)price["nextCursor"]! });
+        Assert.Equal(("changed:B02:price:", false), (Keys(next), next.ContainsKey("nextCursor")));
+
+        Assert.Equal("changed:A01:price:30", Keys(Changes(new JsonObject { ["thresholds"] = new JsonArray(new JsonObject { ["column"] = "price", ["changePercent"] = 20 }) })));
+        Assert.Equal("changed:B01:price:oldValueZero changed:B02:price:notNumeric", Keys(Changes(new JsonObject { ["needsReview"] = true })));
+        Assert.Equal("added:D01:: added:D01:: deleted:C02::", Keys(Changes(new JsonObject { ["kind"] = "added" })) + " " + Keys(Changes(new JsonObject { ["kind"] = "deleted" })));
+        Assert.Equal("changed:A02:price:-5 changed:A02:stock:", Keys(Changes(new JsonObject { ["key"] = "A02" })));
+    }
+
     [Fact]
     public void RefusalsGiveTheirStatusAndTheServerGoesOn()
     {
