@@ -13,8 +13,6 @@ public sealed class SettingsWindow : Window
 {
     internal readonly TabControl _tabs = new();
     internal readonly TabItem _general = new(), _license = new(), _mcp = new();
-    /// <summary>Text blocks as headers, so a new language re-measures the tab strip.</summary>
-    readonly TextBlock _generalHead = new(), _licenseHead = new(), _mcpHead = new() { Text = "MCP" };
     internal readonly ComboBox _lang = new() { Width = 200 };
     readonly ComboBoxItem _ja = new(), _en = new();
     internal readonly CheckBox _noSupport = new();
@@ -43,7 +41,6 @@ public sealed class SettingsWindow : Window
                 _noSupport, _supportNote,
             },
         };
-        (_general.Header, _license.Header, _mcp.Header) = (_generalHead, _licenseHead, _mcpHead);
         _tabs.Items.Add(_general);
         _tabs.Items.Add(_license);
         _tabs.Items.Add(_mcp);
@@ -71,8 +68,11 @@ public sealed class SettingsWindow : Window
     void Texts()
     {
         Title = Loc.T("SettingsTitle");
-        _generalHead.Text = L.T("一般", "General");
-        _licenseHead.Text = Loc.T("License");
+        _general.Header = L.T("一般", "General");
+        _license.Header = Loc.T("License");
+        _mcp.Header = "MCP";
+        // The tab strip keeps the old header widths unless its panel is measured again.
+        _tabs.ItemsPanelRoot?.InvalidateMeasure();
         _langLabel.Text = Loc.T("Language");
         _ja.Content = Loc.T("LangJa");
         _en.Content = Loc.T("LangEn");

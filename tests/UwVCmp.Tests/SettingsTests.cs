@@ -27,6 +27,20 @@ public sealed class SettingsTests
     }
 
     [AvaloniaFact]
+    public async Task LicenseTabShowsTheStatusAndTheRefusal()
+    {
+        using var app = new AppTry();
+        app.Menu("ライセンス…");
+        var s = await AppTry.Owned<SettingsWindow>(app.Window);
+        var p = Assert.IsType<LicensePanel>(s._license.Content);
+        Assert.Equal(UwVCmp.Core.UvcLicense.StatusLabel(true, false), p._state.Text);
+        p._key.Text = "UVC-ABCDE-12345";
+        AppTry.Click(p._activate);
+        await AppTry.Until(() => p._message.IsVisible);
+        Assert.Equal(UwVCmp.Core.UvcLicense.PendingProductIds, p._message.Text);
+    }
+
+    [AvaloniaFact]
     public async Task McpTabKeepsFoldersAndSetsUpAndRemovesTools()
     {
         using var app = new AppTry();
