@@ -43,7 +43,7 @@ public sealed class CommandLineWindow : Window
         Height = 480;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-        _args = new TextBox { MinWidth = 640, FontFamily = AppFonts.Mono };
+        _args = new TextBox { MinWidth = 400, FontFamily = AppFonts.Mono };
         _args.Text = initial;
         _run = new Button { Classes = { "accent" }, MinWidth = 80 };
         _run.Click += async (_, _) => await RunAsync();

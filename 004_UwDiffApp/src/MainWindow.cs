@@ -483,8 +483,8 @@ public sealed class MainWindow : Window
     {
         _statusIsSaveFailure = false;
         _status.Text = text;
-        // A null brush returns the text to its normal colour.
-        _status.Foreground = error ? Brushes.IndianRed : null;
+        // Clearing the brush returns the text to its normal colour (a null brush would draw nothing).
+        if (error) _status.Foreground = Brushes.IndianRed; else _status.ClearValue(TextBlock.ForegroundProperty);
     }
 
     /// <summary>

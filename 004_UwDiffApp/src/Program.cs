@@ -1,7 +1,8 @@
 /*
  * The start of the UwVCmp app: the crash log first, then the saved language, then the check that a
  * window can be shown at all, and only then the Avalonia start, wrapped so that failures are
- * written to the crash log and a missing screen library gets a plain message.
+ * written to the crash log, and a missing screen library or a screen that cannot be opened gets a
+ * plain message.
  */
 using Avalonia;
 using UwVCmp.Core;
@@ -25,6 +26,12 @@ internal static class Program
         catch (Exception e) when (StartCheck.MissingLibrary(e) is { } detail)
         {
             Console.Error.WriteLine(StartCheck.MissingLibraryMessage(B.Name, B.Cli, Loc.Ja, detail));
+            return 1;
+        }
+        catch (Exception e) when (e.Message.Contains("XOpenDisplay", StringComparison.Ordinal))
+        {
+            // DISPLAY is set but names no screen that can be opened; CrashLog.Run lets this through.
+            Console.Error.WriteLine(StartCheck.NoDisplay(B.Name, B.Cli, Loc.Ja));
             return 1;
         }
     }

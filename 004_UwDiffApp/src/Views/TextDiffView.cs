@@ -336,6 +336,9 @@ public sealed class TextDiffView : DockPanel, IResultView
             target = dir > 0 ? _changeRows[0] : _changeRows[^1];
         _list.SelectedIndex = target;
         _list.ScrollIntoView(target);
+        // Focus follows the selection: the row that had it may be recycled by a long scroll, and
+        // F7 would then reach nothing.
+        _list.ContainerFromIndex(target)?.Focus();
     }
 
     /// <summary>
