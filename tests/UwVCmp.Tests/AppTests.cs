@@ -144,6 +144,34 @@ public sealed class AppTests
     }
 
     [AvaloniaFact]
+    public async Task TwoFoldersOpenAFolderTabWhoseDifferentRowsOpenTheirPair()
+    {
+        using var t = new TempDir();
+        foreach (var (name, text) in new[] { ("o/same.txt", "s"), ("n/same.txt", "s"), ("o/sub/d.txt", "a\nb\n"), ("n/sub/d.txt", "a\nB\n"), ("o/old.txt", "x"), ("n/new.txt", "y") })
+            t.Write(name, text);
+        var w = Open();
+        await w.StartAsync([t["o"], t["n"]]);
+        var f = (FolderDiffView)((TabItem)w._tabs.SelectedItem!).Content!;
+        await Until(() => f._list.ItemsSource != null);
+        Assert.Equal(Loc.F("FolderSummary", 1, 1, 1, 1), f._summary.Text);
+        string Kinds() => string.Join(",", ((System.Collections.IList)f._list.ItemsSource!).Cast<FolderRow>().Select(r => r.Cells[0]));
+        Assert.Equal("新だけ,旧だけ,違う", Kinds());
+        f.GetVisualDescendants().OfType<ComboBox>().Single().SelectedIndex = 5;
+        Assert.Equal("同じ", Kinds());
+        f.GetVisualDescendants().OfType<ComboBox>().Single().SelectedIndex = 2;
+        w.UpdateLayout();
+        var at = f._list.ContainerFromIndex(0)!.TranslatePoint(new Point(200, 5), w)!.Value;
+        for (int i = 0; i < 2; i++)
+        {
+            w.MouseDown(at, MouseButton.Left, RawInputModifiers.None);
+            w.MouseUp(at, MouseButton.Left, RawInputModifiers.None);
+        }
+        await Until(() => w._tabs.Items.Count == 2);
+        Assert.Equal(Loc.F("TextSummary", 1, 1, 1, 2, 2), (await TextTab(w))._summary.Text);
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task UvcOpenWritesAResultThatTheAppOpens()
     {
         using var t = new TempDir();
