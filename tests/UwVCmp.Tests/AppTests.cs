@@ -271,6 +271,7 @@ public sealed class AppTests
     public void UiThreadErrorsAreWrittenToTheCrashLogFirst()
     {
         CrashLog.Install(Loc.SettingsFolder, B.Name, B.Version);
+        Directory.CreateDirectory(Loc.SettingsFolder);
         File.Delete(CrashLog.FilePath!);
         CrashLog.WatchUi(new ClassicDesktopStyleApplicationLifetime());
         Dispatcher.UIThread.Post(() => throw new InvalidOperationException("boom on the UI thread"));
