@@ -1,7 +1,7 @@
 /*
  * An index of the rows of a result CSV (UTF-8, quoted fields may hold commas and line breaks): the
- * byte offset and the first cell (the kind) of every row after the header. Row parses one row
- * again from its offset, so a large result opens without holding all its cells.
+ * cells of the header, and the byte offset and the first cell (the kind) of every row after it.
+ * Row parses one row again from its offset, so a large result opens without holding all its cells.
  */
 using System.Text;
 
@@ -20,6 +20,9 @@ public sealed class CsvRowIndex
     /// <summary>The first cell of every row, in order.</summary>
     public IReadOnlyList<string> Kinds => _kinds;
 
+    /// <summary>The cells of the header row.</summary>
+    public string[] Header { get; private set; } = [];
+
     public static CsvRowIndex Build(string csvPath)
     {
         var index = new CsvRowIndex(csvPath);
@@ -32,7 +35,7 @@ public sealed class CsvRowIndex
             long at = fs.Position;
             var row = ReadRow(fs);
             if (row is null) break;
-            if (header) { header = false; continue; }
+            if (header) { header = false; index.Header = row.ToArray(); continue; }
             if (row.Count == 1 && row[0].Length == 0) continue;
             string kind = intern.TryGetValue(row[0], out var k) ? k : intern[row[0]] = row[0];
             index._offsets.Add(at);
@@ -42,11 +45,17 @@ public sealed class CsvRowIndex
     }
 
     /// <summary>The cells of row i (0 = the first row after the header).</summary>
-    public string[] Row(int i)
+    public string[] Row(int i) => Rows([i]).First();
+
+    /// <summary>The cells of the given rows, in the order given, read through one open file.</summary>
+    public IEnumerable<string[]> Rows(IEnumerable<int> rows)
     {
         using var fs = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        fs.Position = _offsets[i];
-        return ReadRow(fs)?.ToArray() ?? [];
+        foreach (int i in rows)
+        {
+            fs.Position = _offsets[i];
+            yield return ReadRow(fs)?.ToArray() ?? [];
+        }
     }
 
     static void SkipBom(Stream s)
