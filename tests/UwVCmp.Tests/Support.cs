@@ -20,6 +20,8 @@ internal static class Setup
         Environment.SetEnvironmentVariable("UVC_LICENSE_DIR", Path.Combine(home, "license"));
         Environment.SetEnvironmentVariable("UVC_DATA_DIR", Path.Combine(home, "data"));
         Environment.SetEnvironmentVariable("UWDIFF_SETTINGS", Path.Combine(home, "settings"));
+        // The app's language falls back to the system's; tests expect Japanese on any machine.
+        Environment.SetEnvironmentVariable("LC_ALL", "ja_JP.UTF-8");
     }
 }
 
@@ -55,6 +57,8 @@ internal static class Uvc
         var (o, e) = (new StringWriter(), new StringWriter());
         Console.SetOut(o);
         Console.SetError(e);
+        // The uvc program's licence texts are Japanese; app tests may have switched them.
+        UwView.Pro.Core.LicenseText.English = false;
         try { return (UvcCli.Run(args, env ?? new UvcEnvironment { NoDisplay = true }), o.ToString(), e.ToString()); }
         finally
         {
