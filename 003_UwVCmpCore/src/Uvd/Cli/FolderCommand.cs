@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using UwDiff.Core;
+using UwDiff.Core.Diff;
 using UwDiff.Core.Folders;
 
 namespace Uvd.Cli;
@@ -69,7 +70,7 @@ internal static class FolderCommand
         {
             w.WriteLine(Header);
             foreach (var e in entries)
-                w.WriteLine(string.Join(',', KindNames[(int)e.Kind], Field(e.Path), Size(e.OldSize), Size(e.NewSize), Time(e.OldTime), Time(e.NewTime)));
+                w.WriteLine(string.Join(',', KindNames[(int)e.Kind], CsvTable.Field(e.Path, ',', false), Size(e.OldSize), Size(e.NewSize), Time(e.OldTime), Time(e.NewTime)));
         }
         if (stream is OutputGuard.SafeFile sf) sf.Commit();
     }
@@ -77,7 +78,4 @@ internal static class FolderCommand
     static string Size(long? size) => size?.ToString(CultureInfo.InvariantCulture) ?? "";
 
     static string Time(DateTime? t) => t?.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) ?? "";
-
-    /// <summary>A CSV cell: quoted, with doubled quotes, when it holds a comma, a quote or a line break.</summary>
-    static string Field(string s) => s.AsSpan().IndexOfAny(",\"\r\n") < 0 ? s : "\"" + s.Replace("\"", "\"\"") + "\"";
 }
