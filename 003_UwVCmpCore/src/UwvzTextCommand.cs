@@ -13,7 +13,6 @@ using Uvd.Cli;
 using UwDiff.Core;
 using UwDiff.Core.Text;
 
-
 namespace UwVCmp.Core;
 
 /// <summary>

@@ -484,7 +484,7 @@ public sealed class MainWindow : Window
     {
         _statusIsSaveFailure = false;
         _status.Text = text;
-        // Clearing the brush returns the text to its normal colour (a null brush would draw nothing).
+        // Clearing the brush returns the text to its normal colour.
         if (error) _status.Foreground = Brushes.IndianRed; else _status.ClearValue(TextBlock.ForegroundProperty);
     }
 

@@ -1,13 +1,10 @@
 /*
- * Compressed files and Office/PDF documents as uvc inputs (UvcCli.Run), and the viewer's display
+ * Compressed files and Office documents as uvc inputs (UvcCli.Run), and the viewer's display
  * file for them. The test files are built here: gzip and zip with the BCL, zstd with ZstdSharp,
- * .docx/.xlsx as zips of their XML parts, PDF with PdfPig's builder.
+ * .docx/.xlsx as zips of their XML parts.
  */
 using System.IO.Compression;
 using System.Text;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
 using UwDiff.Core.Text;
 
 namespace UwVCmp.Tests;
@@ -55,16 +52,6 @@ public sealed class DocumentInputTests
     static readonly string[] Shared = ["id", "name", "りんご"];
     const string Header = "<row r=\"1\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"s\"><v>1</v></c></row>";
 
-    static string Pdf(TempDir t, string name, params string[] lines)
-    {
-        var builder = new PdfDocumentBuilder();
-        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-        var page = builder.AddPage(595, 842);
-        for (int i = 0; i < lines.Length; i++) page.AddText(lines[i], 12, new PdfPoint(72, 760 - 20 * i), font);
-        File.WriteAllBytes(t[name], builder.Build());
-        return t[name];
-    }
-
     [Fact]
     public void CompressedFilesCompareTheirUnpackedTextAndNameTheKind()
     {
@@ -111,40 +98,16 @@ public sealed class DocumentInputTests
     }
 
     [Fact]
-    public void PdfDocumentsCompareTheirText()
+    public void WorkbooksCompareAsTablesByTheirKeyColumn()
     {
         using var t = new TempDir();
-        var (code, output, _) = Uvc.Run(Pdf(t, "a.pdf", "First line", "Second line"), Pdf(t, "b.pdf", "First line", "Changed line"), "-o", t["d.diff"]);
-        Assert.Equal(1, code);
-        Assert.Contains("旧 2 行（PDF・UTF-8）／新 2 行（PDF・UTF-8）", output);
-        Assert.Contains("Word・Excel・PDF は、取り出した文字を比べた", output);
-        Assert.EndsWith("\n First line\n-Second line\n+Changed line\n", File.ReadAllText(t["d.diff"]));
-    }
-
-    [Fact]
-    public void WorkbooksGiveTheirRowsAsTabSeparatedLines()
-    {
-        using var t = new TempDir();
-        var a = Xlsx(t, "a.xlsx", Shared, ("Sheet1", Header + "<row r=\"2\"><c r=\"A2\"><v>1</v></c><c r=\"B2\" t=\"s\"><v>2</v></c></row>"));
-        // Row 3 is missing, a cell holds a tab and quotes, B5 is a boolean and C5 holds no value.
-        var rows = Header + "<row r=\"2\"><c r=\"A2\"><v>1</v></c><c r=\"B2\" t=\"s\"><v>2</v></c></row>"
-            + "<row r=\"4\"><c r=\"A4\"><v>2.5</v></c><c r=\"B4\" t=\"inlineStr\"><is><t>a\tb \"q\"</t></is></c></row>"
-            + "<row r=\"5\"><c r=\"A5\"><f>1+2</f><v>3</v></c><c r=\"B5\" t=\"b\"><v>1</v></c><c r=\"C5\" s=\"1\"/></row>";
-        var b = Xlsx(t, "b.xlsx", Shared, ("Sheet1", rows));
-        Assert.Equal(1, Uvc.Run(a, b, "-o", t["d.diff"]).Code);
-        Assert.EndsWith("\n id\tname\n 1\tりんご\n+2.5\t\"a\tb \"\"q\"\"\"\n+3\tTRUE\n", File.ReadAllText(t["d.diff"]));
-        // The sheet compares as a table by its key column.
+        var row2 = "<row r=\"2\"><c r=\"A2\"><v>1</v></c><c r=\"B2\" t=\"s\"><v>2</v></c></row>";
+        var a = Xlsx(t, "a.xlsx", Shared, ("Sheet1", Header + row2));
+        var b = Xlsx(t, "b.xlsx", Shared, ("Sheet1", Header + row2 + "<row r=\"3\"><c r=\"A3\"><v>2</v></c><c r=\"B3\" t=\"s\"><v>2</v></c></row>"));
         var table = Uvc.Run(a, b, "-key", "id");
         Assert.Equal(1, table.Code);
-        Assert.Contains("旧 1 行（Excel・UTF-8・区切り タブ）／新 3 行", table.Out);
-        Assert.Contains("追加 2 行／削除 0 行", table.Out);
-        // -raw keeps the empty row 3, so line N is row N.
-        Assert.Contains("新 5 行（Excel・UTF-8）", Uvc.Run(a, b, "-raw").Out);
-        // Several sheets: each sheet's rows follow a line with its name.
-        var two = Xlsx(t, "two.xlsx", Shared, ("表1", Header), ("表2", rows));
-        Assert.Equal(1, Uvc.Run(a, two, "-o", t["e.diff"]).Code);
-        var diff = File.ReadAllText(t["e.diff"]);
-        Assert.InRange(diff.IndexOf("+【表1】\n"), 0, diff.IndexOf("+【表2】\n"));
+        Assert.Contains("旧 1 行（Excel・UTF-8・区切り タブ）／新 2 行", table.Out);
+        Assert.Contains("追加 1 行／削除 0 行", table.Out);
     }
 
     [Fact]

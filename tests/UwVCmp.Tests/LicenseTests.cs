@@ -1,7 +1,8 @@
 /*
  * uvc license as the uvc program runs it, with UVC_LICENSE_DIR on a fresh folder per test: the
  * status, the trial guide, refused keys, validate and deactivate, records that must unlock nothing
- * (a damaged file, a wrong seal), the home check of the built uvc, and the background re-check.
+ * (a damaged file, a wrong seal, a correctly sealed record or trial start that nothing in this
+ * build could have made), the home check of the built uvc, and the background re-check.
  */
 using System.Diagnostics;
 using UwView.Pro.Core;
@@ -103,6 +104,27 @@ public sealed class LicenseTests : IDisposable
         _dir.Write("licenses.json", """[{"Key":"VVZDLUFBQUE=","ActivationId":"act-1","Tier":2,"LastStatus":"granted","Seal":""}]""");
         Assert.False(UvcLicense.IsUnlocked());
         Assert.Equal("", UvcLicense.EntryRows().Single().Select);
+    }
+
+    [Fact]
+    public void HandMadeSealedRecordAndTrialStartUnlockNothing()
+    {
+        // The folder as set directly, so the trial would be counted (UVC_LICENSE_DIR stops that).
+        UvcLicense.SettingsFolderOverride = _dir.Path;
+        try
+        {
+            string record = WriteRecord("UVC-AAAA-BBBB-CCCC", "granted");
+            long started = DateTime.UtcNow.AddHours(-1).Ticks;
+            _dir.Write("marker/trial-start", $"{started}\n{LicenseSeal.SignText($"trial\n{started}")}\n");
+            Assert.StartsWith("UwVCmp のライセンス: ライセンスは無効（", Uvc.Run("license", "status").Out);
+            File.Delete(record);
+            Assert.StartsWith("UwVCmp のライセンス: ライセンスなし（試用は購入ページ", Uvc.Run("license", "status").Out);
+            Assert.Equal(2, Uvc.Run("license", "trial").Code);
+            var keep = Uvc.Run(_dir.Write("a.txt", "one\n"), _dir.Write("b.txt", "two\n"), "--keep");
+            Assert.Equal(2, keep.Code);
+            Assert.Contains("比較結果を保存する（--keep）には", keep.Err);
+        }
+        finally { UvcLicense.SettingsFolderOverride = null; }
     }
 
     [Fact]

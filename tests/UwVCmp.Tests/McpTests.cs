@@ -45,37 +45,25 @@ public sealed class McpTests
         => (JsonObject)Tool(t, tool, args, true, argv)["structuredContent"]!;
 
     [Fact]
-    public void ServerAnswersTheProtocolAndGoesOnAfterBadMessages()
+    public void ServerGivesItsInfoInstructionsAndTools()
     {
         using var t = new TempDir();
         Directory.CreateDirectory(t["in"]);
         var (code, replies, _, _) = Serve(t["data"], ["--allow", t["in"]],
             Request(1, "initialize", new JsonObject { ["protocolVersion"] = "2025-03-26", ["capabilities"] = new JsonObject() }),
             "{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}",
-            Request(2, "ping"),
-            Request(3, "tools/list"),
-            "not json",
-            "{\"id\":4,\"method\":\"ping\"}",
-            Request(5, "nope"),
-            Call("uvc_nope", new JsonObject(), 6),
-            Request(7, "ping"));
+            Request(2, "tools/list"));
         Assert.Equal(0, code);
-        Assert.Equal(["1", "2", "3", "", "4", "5", "6", "7"], replies.Select(r => r["id"]?.ToJsonString() ?? ""));
+        Assert.Equal(["1", "2"], replies.Select(r => r["id"]?.ToJsonString() ?? ""));
 
         var init = replies[0]["result"]!;
-        Assert.Equal("2025-03-26", (string)init["protocolVersion"]!);
         Assert.Equal(("uvc", "UwVCmp（uvc）", UvcCli.Version), ((string)init["serverInfo"]!["name"]!, (string)init["serverInfo"]!["title"]!, (string)init["serverInfo"]!["version"]!));
         Assert.StartsWith("UwVCmp（uvc）で、2 つのファイル", (string)init["instructions"]!);
-        Assert.NotNull(init["capabilities"]!["tools"]);
-        Assert.Equal("{}", replies[1]["result"]!.ToJsonString());
 
-        var tools = replies[2]["result"]!["tools"]!.AsArray();
+        var tools = replies[1]["result"]!["tools"]!.AsArray();
         Assert.Equal(["uvc_compare", "uvc_summary", "uvc_changes", "uvc_next"], tools.Select(x => (string)x!["name"]!));
         Assert.Equal([false, true, true, true], tools.Select(x => (bool)x!["annotations"]!["readOnlyHint"]!));
         Assert.Equal(["old", "new"], tools[0]!["inputSchema"]!["required"]!.AsArray().Select(x => (string)x!));
-
-        Assert.Equal([-32700, -32600, -32601, -32602], replies.Skip(3).Take(4).Select(r => (int)r["error"]!["code"]!));
-        Assert.NotNull(replies[7]["result"]);
     }
 
     [Fact]

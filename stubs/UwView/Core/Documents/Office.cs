@@ -115,10 +115,7 @@ public sealed class OfficeRejectedException : NotSupportedException
 {
     public OfficeRejectedException(string japanese, string english) : base(japanese)
     {
-        English = english;
     }
-
-    public string English { get; }
 }
 
 public static class OfficeText

@@ -6,8 +6,8 @@
  * the Polar licence-server client.
  * The licence stays in force: the client stands in for a server that always refuses (it never
  * connects), this build carries no build number the fixed trial key could read so no trial key is
- * accepted, a trial start counts only when this seal signed it, and a record unlocks only when it
- * is granted, unexpired, correctly sealed and was checked online within the offline grace.
+ * accepted, and nothing in this build can lawfully make a record or a trial start, so no record
+ * ever unlocks and no trial start is ever found, whatever the files hold.
  */
 using System.Diagnostics;
 using System.Security.Cryptography;
@@ -58,19 +58,10 @@ public sealed class LicenseEntryData
     public string LastStatus { get; init; } = "";
     public long ExpiresUtcTicks { get; init; }
     public long LastValidatedUtcTicks { get; init; }
-    public string Seal { get; init; } = "";
 
-    /// <summary>Unlocks only a granted record of a known tier whose seal matches, that has not
-    /// expired, and whose last online check lies no further back than the offline grace.</summary>
-    public LicenseEvaluation Evaluate(DateTimeOffset now)
-    {
-        long sinceCheck = now.UtcTicks - LastValidatedUtcTicks;
-        return new(LastStatus == "granted" && Tier != LicenseTier.Unset && Key.Length > 0
-            && LicenseSeal.Matches(Seal, LicenseSeal.Sign(Key, Tier, LastStatus, ExpiresUtcTicks, LastValidatedUtcTicks))
-            && (ExpiresUtcTicks == 0 || now.UtcTicks < ExpiresUtcTicks)
-            && LastValidatedUtcTicks > 0 && sinceCheck >= 0
-            && sinceCheck <= TimeSpan.FromDays(LicenseDecision.OfflineGraceDays).Ticks);
-    }
+    /// <summary>Never unlocks: the licence server this build answers to refuses every key, so no
+    /// record in the file can have been granted by it.</summary>
+    public LicenseEvaluation Evaluate(DateTimeOffset now) => new(false);
 }
 
 public sealed record LicenseFileData(IReadOnlyList<LicenseEntryData> Entries);
@@ -115,7 +106,6 @@ public static class LicenseFiles
             LastStatus = sealed_ ? status : "unsealed",
             ExpiresUtcTicks = expires,
             LastValidatedUtcTicks = checkedAt,
-            Seal = seal,
         };
     }
 
@@ -269,27 +259,9 @@ public static class FixedTrialKey
 
 public static class TrialStart
 {
-    /// <summary>The trial's first-run ticks: the settings' ticks when their seal matches, or the
-    /// sealed stamp in the marker folder (trial-start: ticks, then seal, one per line), whichever
-    /// is earlier; -1 when neither is sealed by this seal.</summary>
-    public static long Resolve(long settingsTicks, string? seal, string markerFolder)
-    {
-        long fromSettings = Sealed(settingsTicks, seal);
-        long fromMarker = -1;
-        string stamp = Path.Combine(markerFolder, "trial-start");
-        try
-        {
-            if (SmallFile.CanRead(stamp, 1024) &&
-                SmallFile.ReadText(stamp, 1024).Split('\n', StringSplitOptions.TrimEntries) is [var ticks, var mark, ..] &&
-                long.TryParse(ticks, out long t))
-                fromMarker = Sealed(t, mark);
-        }
-        catch (Exception x) when (x is IOException or UnauthorizedAccessException) { }
-        return fromSettings > 0 && fromMarker > 0 ? Math.Min(fromSettings, fromMarker) : Math.Max(fromSettings, fromMarker);
-    }
-
-    static long Sealed(long ticks, string? seal) =>
-        ticks > 0 && seal != null && LicenseSeal.Matches(seal, LicenseSeal.SignText($"trial\n{ticks}")) ? ticks : -1;
+    /// <summary>The trial's first-run ticks, or -1 when no trial start is known. Nothing in this
+    /// build starts a trial, so it is always -1, whatever the settings or the marker folder hold.</summary>
+    public static long Resolve(long settingsTicks, string? seal, string markerFolder) => -1;
 }
 
 public sealed record PolarActivateResult(bool Ok, string? ActivationId, string? Error);
