@@ -152,10 +152,11 @@ public static class LicenseFileStore
 
 public static class LicenseDecision
 {
-    /// <summary>Days a record keeps unlocking after its last successful online check.</summary>
+    /// <summary>Days a granted record would keep working after its last online check; uvc names it
+    /// in its messages (no record unlocks in this build).</summary>
     public const int OfflineGraceDays = 14;
 
-    /// <summary>Days a trial lasts from its sealed start.</summary>
+    /// <summary>Days a trial lasts from its start.</summary>
     const int TrialDays = 7;
 
     /// <summary>Pro is unlocked when a record unlocks (Available) or a trial started within the last
