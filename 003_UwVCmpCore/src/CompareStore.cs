@@ -122,8 +122,10 @@ public static class CompareStore
                 pins.Add(UwvzInputs.PinFile(real, ident["path"]!.GetValue<string>(), out member));
             return member;
         }
-        // Arguments evaluate left to right, so the old side is pinned before the new one.
-        rest = UvcCli.ReplacePositionals(rest, Verified("old"), Verified("new"));
+        // Arguments evaluate left to right, so the old side is pinned before the new one. If the
+        // new side cannot be pinned, the old side's pin is released before the error goes on.
+        try { rest = UvcCli.ReplacePositionals(rest, Verified("old"), Verified("new")); }
+        catch { foreach (var p in pins) p.Dispose(); throw; }
         AfterFingerprint.Value?.Invoke(); // テストから割り込むための接点（本番では走らない）
 
         // The result and summary paths are appended here. The caller's -o and -json were stripped

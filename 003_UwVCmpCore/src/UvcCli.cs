@@ -438,8 +438,11 @@ uvc（UwVCmp）だけの機能:
                     own.Keep = true;
                     break;
                 case "-minrun":
-                    // Values below 1 become 1. Example: -minrun 0 or -minrun -3 gives MinRun 1.
-                    own.MinRun = Math.Max(1, int.Parse(Next(), CultureInfo.InvariantCulture));
+                    // Values below 1 become 1. Example: -minrun 0 or -minrun -3 gives MinRun 1. A value
+                    // that is not a whole number in int's range is a usage error (exit 2).
+                    string run = Next();
+                    own.MinRun = int.TryParse(run, NumberStyles.Integer, CultureInfo.InvariantCulture, out int min)
+                        ? Math.Max(1, min) : throw new ArgumentException($"-minrun は数です: {run}");
                     break;
                 case "-mode":
                     // The value is checked and then dropped. -mode and its value are never

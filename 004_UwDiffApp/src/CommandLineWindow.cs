@@ -120,11 +120,12 @@ public sealed class CommandLineWindow : Window
             parts.RemoveAt(0);   // 頭の uvc は打っても打たなくてもどちらでも受ける
         }
 
-        // Empty input returns before the button is disabled, so nothing changes on screen.
-        if (parts.Count == 0) return;
-        // The button is disabled for the whole run, and the finally block turns it back on even if
-        // the run throws.
-        _run.IsEnabled = false;
+        // Empty input, or Enter while a run is still going, returns before the buttons are
+        // disabled, so nothing changes on screen.
+        if (parts.Count == 0 || !_run.IsEnabled) return;
+        // The buttons are disabled for the whole run, and the finally block turns them back on even
+        // if the run throws.
+        _run.IsEnabled = _help.IsEnabled = false;
         try
         {
             if (parts[0] == "mcp")
@@ -168,7 +169,7 @@ public sealed class CommandLineWindow : Window
         }
         finally
         {
-            _run.IsEnabled = true;
+            _run.IsEnabled = _help.IsEnabled = true;
         }
     }
 

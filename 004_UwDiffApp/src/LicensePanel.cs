@@ -138,7 +138,8 @@ public sealed class LicensePanel : UserControl
         void Load(object? sender, EventArgs e)
         {
             var dark = Application.Current?.ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark;
-            img.Source = new Bitmap(AssetLoader.Open(new Uri($"avares://UwVCmp/Assets/LicenseIcons/{(dark ? "dark" : "light")}/{name}.png")));
+            using var png = AssetLoader.Open(new Uri($"avares://UwVCmp/Assets/LicenseIcons/{(dark ? "dark" : "light")}/{name}.png"));
+            img.Source = new Bitmap(png);
         }
         // Loaded once at once so the image has a source even before it is shown.
         Load(null, EventArgs.Empty);

@@ -443,11 +443,10 @@ public static class Loc
                 // The 2000 ms wait then only bounds the exit after the output has closed.
                 string v = p.StandardOutput.ReadToEnd();
                 p.WaitForExit(2000);
-                // The output lists languages as quoted strings, most preferred first; for (
-                // "ja-JP", "en-US" ) the text after the first quote starts with "ja", so the
-                // result is true.
-                int q = v.IndexOf('"');
-                return q >= 0 && v.AsSpan(q + 1).StartsWith("ja");
+                // The output lists languages most preferred first, quoted or bare; for ( "ja-JP",
+                // "en-US" ) or ( ja, "en-US" ) the first entry starts with "ja", so the result is
+                // true.
+                return v.TrimStart(' ', '\t', '\r', '\n', '(', '"').StartsWith("ja");
             }
             // Follows POSIX precedence, LC_ALL over LC_MESSAGES over LANG, and skips empty values;
             // with only LANG=ja_JP.UTF-8 set, loc becomes "ja_JP.UTF-8".

@@ -613,7 +613,7 @@ public sealed class McpSetupPanel : UserControl
         if (more.Count == 0) return;
         // Appends the new folders to the list as stored now, not to the ListBox items; no
         // duplicate check happens in this panel.
-        SaveFolders(_setup.LoadAllowed().Concat(more));
+        if (!SaveFolders(now => now.Concat(more))) return;
         Append(T("許可フォルダを足しました（AI ツールで MCP を起動し直すと効きます）: ",
                  "Added allowed folders (restart MCP in the AI tool to apply): ")
             + string.Join(", ", more));
@@ -626,16 +626,17 @@ public sealed class McpSetupPanel : UserControl
         if (drop.Count == 0) return;
         // Filters a fresh read of the stored list, so every stored copy of a chosen path is
         // removed.
-        SaveFolders(_setup.LoadAllowed().Where(f => !drop.Contains(f)));
+        if (!SaveFolders(now => now.Where(f => !drop.Contains(f)))) return;
         Append(T("許可フォルダを外しました: ", "Removed allowed folders: ") + string.Join(", ", drop));
     }
 
-    private void SaveFolders(IEnumerable<string> folders)
+    private bool SaveFolders(Func<List<string>, IEnumerable<string>> change)
     {
-        // After a save the list is reloaded, so it shows what is stored. If the save throws, the
-        // list is not reloaded and keeps its old items.
-        try { _setup.SaveAllowed(folders); LoadFolders(); }
-        catch (Exception ex) { Append(T("許可フォルダを書けませんでした: ", "Could not save allowed folders: ") + ex.Message); }
+        // The stored list is read and changed inside the try, and after a save the list is
+        // reloaded, so it shows what is stored. If the read or the save throws, the error is
+        // logged, the list keeps its old items and false is returned.
+        try { _setup.SaveAllowed(change(_setup.LoadAllowed())); LoadFolders(); return true; }
+        catch (Exception ex) { Append(T("許可フォルダを書けませんでした: ", "Could not save allowed folders: ") + ex.Message); return false; }
     }
 
     // ---- manual setup (Setup by hand) ----------------------------------------

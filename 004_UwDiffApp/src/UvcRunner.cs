@@ -17,8 +17,8 @@ internal static partial class UvcRunner
 {
     // UvcCli.Run に渡す実行環境
     internal static UvcEnvironment Environment { get; set; }
-    // 標準出力・標準エラーを差し替えて UvcCli.Run を呼ぶので、並べて動かすと混ざる。一度に 1 本だけ通す
-    private static readonly SemaphoreSlim s_one = new(1, 1);
+    // 標準出力・標準エラーを差し替えて UvcCli.Run を呼ぶので、並べて動かすと混ざる。UvdRunner と同じ枠で一度に 1 本だけ通す
+    private static readonly SemaphoreSlim s_one = UvdRunner.s_one;
 
     public static async Task<UvdRunner.Outcome> RunAsync(string[] args, Action<double>? progress = null)
     {

@@ -19,8 +19,8 @@ public static partial class UvdRunner
     public sealed record Outcome(int ExitCode, string Output, string Error);
 
     /// The command writes to the process-wide console, so two comparisons
-    /// cannot share it: one command waits its turn.
-    private static readonly SemaphoreSlim s_one = new(1, 1);
+    /// cannot share it: one command waits its turn. UvcRunner waits on the same slot.
+    internal static readonly SemaphoreSlim s_one = new(1, 1);
 
     public static async Task<Outcome> RunAsync(string[] args, Action<double> progress)
     {

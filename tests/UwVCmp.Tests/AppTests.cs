@@ -143,6 +143,26 @@ public sealed class AppTests
         w.Close();
     }
 
+    /// <summary>The app's two runners swap the process console, so a run through one waits for a run through the other.</summary>
+    [Fact]
+    public async Task RunnersTakeTurnsWithTheConsole()
+    {
+        using var t = new TempDir();
+        var (a, b) = Files(t, 2000, 10);
+        var (c, d) = (t.Write("c.txt", "x\n"), t.Write("d.txt", "y\n"));
+        var console = Console.Out;
+        for (int i = 0; i < 20; i++)
+        {
+            var uvc = UvcRunner.RunAsync([a, b]);
+            var uvd = UvdRunner.RunAsync([c, d], _ => { });
+            var (byUvc, byUvd) = (await uvc, await uvd);
+            Assert.Same(console, Console.Out);
+            Assert.StartsWith("旧 2,000 行", byUvc.Output);
+            Assert.DoesNotContain("旧 1 行", byUvc.Output);
+            Assert.StartsWith("旧 1 行", byUvd.Output);
+        }
+    }
+
     [AvaloniaFact]
     public async Task TwoFoldersOpenAFolderTabWhoseDifferentRowsOpenTheirPair()
     {

@@ -73,6 +73,9 @@ public sealed class UwvzTests
         long longOnly = Skipped(Uvc.Run(env, a, b, "-minrun", "50").Out);
         Assert.Equal(0, Skipped(Uvc.Run(env, a, b, "-minrun", "1000").Out));
         Assert.True(0 < longOnly && longOnly < byDefault, $"{longOnly} {byDefault}");
+        var notANumber = Uvc.Run(env, a, b, "-minrun", "x");
+        Assert.Equal(2, notANumber.Code);
+        Assert.Contains("uvc: -minrun は数です: x", notANumber.Err);
     }
 
     /// <summary>

@@ -147,7 +147,8 @@ public sealed class FolderDiffView : DockPanel, IResultView
     private async Task LoadAsync()
     {
         if (_pkg.ResultFile is null) return;
-        _index = await Task.Run(() => CsvRowIndex.Build(_pkg.ResultFile));
+        try { _index = await Task.Run(() => CsvRowIndex.Build(_pkg.ResultFile)); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { _summary.Text = Loc.F("CannotRead", e.Message); return; }
         Filter();
     }
 

@@ -161,9 +161,10 @@ public sealed class TextDiffView : DockPanel, IResultView
                 (d, t) => { pn = (double)d / Math.Max(1, t); Tick(); }, default, _pkg.NewIndex));
 
             // Both tasks have already started, so awaiting them one after the other still lets the
-            // two reads overlap.
-            _oldFile = await oldTask;
-            _newFile = await newTask;
+            // two reads overlap. The new side is kept even when the old one fails, so Release
+            // deletes its temporary copy.
+            try { _oldFile = await oldTask; }
+            finally { _newFile = await newTask; }
             // Without a result file there are no hunks, and the whole file becomes one unchanged
             // stretch.
             _hunks = _pkg.ResultFile != null
