@@ -7,7 +7,7 @@
  */
 namespace UwDiff.App;
 
-/// <summary>依頼の答え。開発を支える決まりと、それを決める働き (#475)。</summary>
+/// <summary>依頼の答え。開発を支える決まりと、それを決める働き。</summary>
 public sealed class SupportPromptState
 {
     /// <summary>二度と出さない。</summary>
@@ -33,7 +33,7 @@ public sealed class SupportPromptState
     public int LastSeasonYear { get; set; }
 }
 
-/// <summary>支えてくれるかの依頼 (#475)。</summary>
+/// <summary>支えてくれるかの依頼。</summary>
 /// <remarks>出す決まりと贊助へ行く URL だけを持つ。</remarks>
 public static class SupportPrompt
 {

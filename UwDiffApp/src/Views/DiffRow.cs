@@ -8,7 +8,7 @@ using Avalonia.Media;
 using UwDiff.Core;
 
 namespace UwDiff.App.Views;
-/// <summary>差分の表の一行 (#140)</summary>
+/// <summary>差分の表の一行</summary>
 public sealed class DiffRow
 {
     public int Index;

@@ -20,7 +20,7 @@ namespace UwDiff.App.Views;
 /// </summary>
 public sealed class FolderRow { public string[] Cells = []; }
 
-/// <summary>フォルダの比べの結果を出す一枚 (#140)。Kind / Path / サイズ / 時刻の6列、区分で絞る。違うの行をダブルクリックで、そのファイルの中の比べへ降りる</summary>
+/// <summary>フォルダの比べの結果を出す一枚。Kind / Path / サイズ / 時刻の6列、区分で絞る。違うの行をダブルクリックで、そのファイルの中の比べへ降りる</summary>
 public sealed class FolderDiffView : DockPanel, IResultView
 {
     private readonly ResultPackage _pkg;

@@ -12,7 +12,7 @@ using UwDiff.Core.Text;
 
 namespace Uvd.Cli;
 
-/// <summary>本文差分モード（統合仕様書 3.8'・§5.2）。uwv_vdiff の後継</summary>
+/// <summary>本文差分モード。uwv_vdiff の後継</summary>
 internal static class TextCommand
 {
   /// <summary>
