@@ -19,20 +19,20 @@ public sealed class AboutWindow : Window
 
     AboutWindow()
     {
-        Title = B.T("AppAbout");
+        Title = Brand.T("AppAbout");
         Icon = AppIcon.Value;
         SizeToContent = SizeToContent.WidthAndHeight;
         CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        _version.Text = $"Version {B.Version} (build {B.Build})";
+        _version.Text = $"Version {Brand.Version} (build {Brand.Build})";
 
         var links = new StackPanel { Spacing = 2 };
         foreach (var (key, url) in new (string, Func<string>)[]
-            { ("License", () => Links.LicenseFile), ("AboutNews", () => B.NewsUrl), ("AboutHowTo", () => B.HowToUrl) })
+            { ("License", () => Links.LicenseFile), ("AboutNews", () => Brand.NewsUrl), ("AboutHowTo", () => Brand.HowToUrl) })
         {
             var b = new Button
             {
-                Content = new TextBlock { Text = B.T(key), TextDecorations = TextDecorations.Underline },
+                Content = new TextBlock { Text = Brand.T(key), TextDecorations = TextDecorations.Underline },
                 Background = Brushes.Transparent, BorderThickness = new(0), Padding = new(0, 2),
                 Foreground = Brushes.RoyalBlue, Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand),
             };
@@ -54,9 +54,9 @@ public sealed class AboutWindow : Window
             Spacing = 6, MaxWidth = 420,
             Children =
             {
-                new TextBlock { Text = B.Name, FontSize = 22, FontWeight = FontWeight.Bold },
+                new TextBlock { Text = Brand.Name, FontSize = 22, FontWeight = FontWeight.Bold },
                 _version,
-                new TextBlock { Text = B.T("AboutText"), TextWrapping = TextWrapping.Wrap },
+                new TextBlock { Text = Brand.T("AboutText"), TextWrapping = TextWrapping.Wrap },
                 links,
             },
         };

@@ -71,7 +71,7 @@ public sealed class App : Avalonia.Application
         // ライセンスの文言を UI 言語に合わせる。
         LicenseText.English = !Loc.Ja;
         Loc.Changed += () => LicenseText.English = !Loc.Ja;
-        Name = B.Name;
+        Name = Brand.Name;
         RequestedThemeVariant = ThemeVariant.Default;
         Styles.Add(new FluentTheme());
         Resources["ContentControlThemeFontFamily"] = AppFonts.Ja;
@@ -90,7 +90,7 @@ public sealed class App : Avalonia.Application
     /// <summary>アプリメニューの文言を UI 言語に合わせる</summary>
     private void AppMenuTexts()
     {
-        if (_about is not null) _about.Header = B.T("AppAbout");
+        if (_about is not null) _about.Header = Brand.T("AppAbout");
         if (_settings is not null) _settings.Header = Loc.T("AppSettings");
         if (_hide is not null) _hide.Header = L.T("UwVCmp を隠す", "Hide UwVCmp");
         if (_hideOthers is not null) _hideOthers.Header = L.T("ほかを隠す", "Hide Others");

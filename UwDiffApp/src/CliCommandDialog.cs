@@ -23,11 +23,11 @@ public static class CliCommandDialog
         switch (st.State)
         {
             case CliCommandState.Missing:
-                await MessageBox.ShowAsync(owner, B.T("CliMissing"));
+                await MessageBox.ShowAsync(owner, Brand.T("CliMissing"));
                 return;
 
             case CliCommandState.NotInPlace:
-                await MessageBox.ShowAsync(owner, B.T("CliNotInPlace"));
+                await MessageBox.ShowAsync(owner, Brand.T("CliNotInPlace"));
                 return;
 
             case CliCommandState.Installed:
@@ -38,7 +38,7 @@ public static class CliCommandDialog
                     ? st.Location
                     : st.Location + " → " + st.Launcher;
                 int pick = await MessageBox.ShowAsync(owner,
-                    B.F("CliInstalled", where), B.T("CliReinstall"), B.T("CliRemove"), B.T("Close"));
+                    Brand.F("CliInstalled", where), Brand.T("CliReinstall"), Brand.T("CliRemove"), Brand.T("Close"));
                 // pick is compared with button order, so 0 is reinstall, 1 is remove, and Close or
                 // any other value does nothing.
                 if (pick == 0) await Report(owner, st, await CliCommandSetup.InstallAsync(st), install: true);
@@ -49,7 +49,7 @@ public static class CliCommandDialog
             case CliCommandState.OtherPresent:
             {
                 int pick = await MessageBox.ShowAsync(owner,
-                    B.F("CliOther", st.Existing, Plan(st)), B.T("CliReplace"), B.T("Cancel"));
+                    Brand.F("CliOther", st.Existing, Plan(st)), Brand.T("CliReplace"), Brand.T("Cancel"));
                 // Anything other than the first (replace) button leaves the existing command
                 // untouched.
                 if (pick != 0) return;
@@ -61,7 +61,7 @@ public static class CliCommandDialog
             default:
             {
                 int pick = await MessageBox.ShowAsync(owner,
-                    B.F("CliAsk", Plan(st)), B.T("CliDoInstall"), B.T("Cancel"));
+                    Brand.F("CliAsk", Plan(st)), Brand.T("CliDoInstall"), Brand.T("Cancel"));
                 if (pick != 0) return;
                 await Report(owner, st, await CliCommandSetup.InstallAsync(st), install: true);
                 return;
@@ -74,7 +74,7 @@ public static class CliCommandDialog
     /// launcher.
     /// </summary>
     private static string Plan(CliCommandStatus s)
-        => OperatingSystem.IsWindows() ? B.F("CliPlanWin", s.Location) : B.F("CliPlanLink", s.Location, s.Launcher);
+        => OperatingSystem.IsWindows() ? Brand.F("CliPlanWin", s.Location) : Brand.F("CliPlanLink", s.Location, s.Launcher);
 
     private static async Task Report(Window? owner, CliCommandStatus s, CliCommandResult r, bool install)
     {
@@ -83,12 +83,12 @@ public static class CliCommandDialog
 
         if (!r.Ok)
         {
-            await MessageBox.ShowAsync(owner, B.F("CliFailed", r.Error));
+            await MessageBox.ShowAsync(owner, Brand.F("CliFailed", r.Error));
             return;
         }
 
         // When the result gives no InstalledAt, the location found by the inspection is reported
         // instead.
-        await MessageBox.ShowAsync(owner, install ? B.F("CliDone", r.InstalledAt ?? s.Location) : B.T("CliRemoved"));
+        await MessageBox.ShowAsync(owner, install ? Brand.F("CliDone", r.InstalledAt ?? s.Location) : Brand.T("CliRemoved"));
     }
 }

@@ -101,13 +101,13 @@ public sealed class CommandLineWindow : Window
         // The null-coalescing assignment sets the icon only on the first call, while the texts are
         // refreshed every time.
         Icon ??= AppIcon.Value;
-        Title = B.T("CmdTitle");
+        Title = Brand.T("CmdTitle");
         _run.Content = Loc.T("Run");
         _help.Content = Loc.T("CmdHelpButton");
-        _hint.Text = B.T("CmdHelp");
-        ToolTip.SetTip(_run, B.T("TipRun"));
-        ToolTip.SetTip(_help, B.T("TipCmdHelpButton"));
-        ToolTip.SetTip(_args, B.T("TipCmdArgs"));
+        _hint.Text = Brand.T("CmdHelp");
+        ToolTip.SetTip(_run, Brand.T("TipRun"));
+        ToolTip.SetTip(_help, Brand.T("TipCmdHelpButton"));
+        ToolTip.SetTip(_args, Brand.T("TipCmdArgs"));
     }
 
     internal async Task RunAsync()

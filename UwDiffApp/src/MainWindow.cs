@@ -241,7 +241,7 @@ public sealed class MainWindow : Window
         // Re-renders a save failure already on screen in the new language before anything else is
         // relabelled.
         if (_statusIsSaveFailure) ShowSettingsSaveState();
-        Title = $"UwVCmp {B.Version} (build {B.Build})";
+        Title = $"UwVCmp {Brand.Version} (build {Brand.Build})";
         foreach (var row in _pathRows)
         {
             row.label.Text = Loc.T(row.isOld ? "Old" : "New");
@@ -289,7 +289,7 @@ public sealed class MainWindow : Window
     /// Wraps the key in a function so the title can be looked up again on each language change.
     /// </summary>
     NativeMenuItem Item(string key, Action click, Key? key2 = null, KeyModifiers mods = KeyModifiers.None)
-        => Item(() => B.T(key), click, key2, mods);
+        => Item(() => Brand.T(key), click, key2, mods);
     NativeMenuItem Item(Func<string> text, Action click, Key? key2 = null, KeyModifiers mods = KeyModifiers.None)
     {
         var m = new NativeMenuItem(text()); m.Click += (_, _) => click();
@@ -342,11 +342,11 @@ public sealed class MainWindow : Window
         }
         var help = new List<NativeMenuItemBase>
         {
-            Item("HelpHowTo", () => Links.Open(B.HowToUrl)),
-            Item("HelpNews", () => Links.Open(B.NewsUrl)),
-            Item("HelpSupport", () => Links.Open(B.SupportUrl)),
+            Item("HelpHowTo", () => Links.Open(Brand.HowToUrl)),
+            Item("HelpNews", () => Links.Open(Brand.NewsUrl)),
+            Item("HelpSupport", () => Links.Open(Brand.SupportUrl)),
             new NativeMenuItemSeparator(),
-            Item(() => "GitHub: brilevel", () => Links.Open(B.ProfileUrl)),
+            Item(() => "GitHub: brilevel", () => Links.Open(Brand.ProfileUrl)),
             new NativeMenuItemSeparator(),
             Item("CliCommandMenu", () => CliCommandDialog.RunAsync(this)),
             Item(() => SettingsWindow.McpMenuText, OpenMcp),

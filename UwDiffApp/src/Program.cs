@@ -14,9 +14,9 @@ internal static class Program
     [STAThread]
     static int Main(string[] args)
     {
-        CrashLog.Install(Loc.SettingsFolder, B.Name, B.Version);
+        CrashLog.Install(Loc.SettingsFolder, Brand.Name, Brand.Version);
         Loc.Load();
-        if (StartCheck.Run(B.Name, B.Cli) is { } code) return code;
+        if (StartCheck.Run(Brand.Name, Brand.Cli) is { } code) return code;
         App.StartArgs = args;
         UvcRunner.Environment = new UvcEnvironment();
         try
@@ -25,13 +25,13 @@ internal static class Program
         }
         catch (Exception e) when (StartCheck.MissingLibrary(e) is { } detail)
         {
-            Console.Error.WriteLine(StartCheck.MissingLibraryMessage(B.Name, B.Cli, Loc.Ja, detail));
+            Console.Error.WriteLine(StartCheck.MissingLibraryMessage(Brand.Name, Brand.Cli, Loc.Ja, detail));
             return 1;
         }
         catch (Exception e) when (e.Message.Contains("XOpenDisplay", StringComparison.Ordinal))
         {
             // DISPLAY is set but names no screen that can be opened; CrashLog.Run lets this through.
-            Console.Error.WriteLine(StartCheck.NoDisplay(B.Name, B.Cli, Loc.Ja));
+            Console.Error.WriteLine(StartCheck.NoDisplay(Brand.Name, Brand.Cli, Loc.Ja));
             return 1;
         }
     }

@@ -62,7 +62,7 @@ public sealed class SettingsWindow : Window
         if (_tabs.SelectedItem == _mcp && _mcp.Content is null) _mcp.Content = NewMcpPanel();
     }
 
-    static McpSetupPanel NewMcpPanel() => new(new AiToolSetup(), L.T, B.Name,
+    static McpSetupPanel NewMcpPanel() => new(new AiToolSetup(), L.T, Brand.Name,
         L.T("一覧が空なら、uvc は何も読めません。", "With an empty list, uvc reads nothing."));
 
     void Texts()
@@ -79,8 +79,8 @@ public sealed class SettingsWindow : Window
         ToolTip.SetTip(_lang, Loc.T("TipLanguage"));
         var want = Loc.Ja ? 0 : 1;
         if (_lang.SelectedIndex != want) _lang.SelectedIndex = want;
-        _noSupport.Content = B.T("SupportSetting");
-        _supportNote.Text = B.T("SupportSettingNote");
+        _noSupport.Content = Brand.T("SupportSetting");
+        _supportNote.Text = Brand.T("SupportSettingNote");
         _close.Content = Loc.T("Close");
         (_license.Content as LicensePanel)?.Texts();
         if (_mcp.Content is not null) _mcp.Content = NewMcpPanel();

@@ -112,13 +112,13 @@ internal sealed class SupportBanner : Border
     void Texts()
     {
         bool season = _kind == SupportPromptKind.Season;
-        _title.Text = B.T(season ? "SupportSeasonTitle" : "SupportTitle");
-        _body.Text = season ? B.T("SupportSeasonBody1") : B.T("SupportBody1") + " " + B.T("SupportBody2");
-        _help.Text = B.T("SupportBody3") + " ";
-        _report.Content = B.T("SupportReport");
-        _donate.Content = B.T("SupportDonate");
-        _later.Content = B.T("SupportLater");
-        ToolTip.SetTip(_later, B.T("TipSupportLater"));
-        _never.Content = B.T("SupportNever");
+        _title.Text = Brand.T(season ? "SupportSeasonTitle" : "SupportTitle");
+        _body.Text = season ? Brand.T("SupportSeasonBody1") : Brand.T("SupportBody1") + " " + Brand.T("SupportBody2");
+        _help.Text = Brand.T("SupportBody3") + " ";
+        _report.Content = Brand.T("SupportReport");
+        _donate.Content = Brand.T("SupportDonate");
+        _later.Content = Brand.T("SupportLater");
+        ToolTip.SetTip(_later, Brand.T("TipSupportLater"));
+        _never.Content = Brand.T("SupportNever");
     }
 }

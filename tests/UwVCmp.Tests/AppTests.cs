@@ -70,7 +70,7 @@ public sealed class AppTests
         Environment.SetEnvironmentVariable("DISPLAY", null);
         try { Assert.Equal(1, typeof(App).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()])); }
         finally { Environment.SetEnvironmentVariable("DISPLAY", display); Console.SetError(err); }
-        Assert.Equal(StartCheck.NoDisplay(B.Name, B.Cli, Loc.Ja), text.ToString().Trim());
+        Assert.Equal(StartCheck.NoDisplay(Brand.Name, Brand.Cli, Loc.Ja), text.ToString().Trim());
 
         var w = Open();
         Assert.StartsWith("UwVCmp ", w.Title);
@@ -290,7 +290,7 @@ public sealed class AppTests
     [AvaloniaFact]
     public void UiThreadErrorsAreWrittenToTheCrashLogFirst()
     {
-        CrashLog.Install(Loc.SettingsFolder, B.Name, B.Version);
+        CrashLog.Install(Loc.SettingsFolder, Brand.Name, Brand.Version);
         Directory.CreateDirectory(Loc.SettingsFolder);
         File.Delete(CrashLog.FilePath!);
         CrashLog.WatchUi(new ClassicDesktopStyleApplicationLifetime());

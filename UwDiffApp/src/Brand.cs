@@ -10,7 +10,7 @@ using UwVCmp.Core;
 namespace UwDiff.App;
 
 /// <summary>製品・文言の入り口。文言に「UwDiff」が残っていても製品名は UwVCmp・コマンド名は uvc で出す。</summary>
-internal static class B
+internal static class Brand
 {
     public const string Name = "UwVCmp";
     public const string Cli = "uvc";
