@@ -3,7 +3,7 @@
  * hunks, without loading the whole file. TableRows feeds a StreamReader through the Csv tokenizer
  * and treats the first row as a header that fixes how many key columns follow the kind column.
  * TextHunks splits raw bytes on newline with Lines and Trim, starts a hunk at each "@@" header
- * parsed by ParseHeader and High, and decodes each payload with the encoding LineEncoding picks
+ * parsed by ParseHeader and ParseRange, and decodes each payload with the encoding LineEncoding picks
  * from the entry's counts. Number and ChangePercent are standalone helpers for numeric cells.
  */
 namespace UwVCmp.Core;
@@ -111,8 +111,8 @@ public sealed class CompareReader
         var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length < 3)
             return null;
-        var (oldStart, oldCount) = High(parts[1]);
-        var (newStart, newCount) = High(parts[2]);
+        var (oldStart, oldCount) = ParseRange(parts[1]);
+        var (newStart, newCount) = ParseRange(parts[2]);
         return new TextHunk(oldStart, oldCount, newStart, newCount, new List<(char, string)>());
     }
 
@@ -224,8 +224,7 @@ public sealed class CompareReader
             // Normalizes the name, e.g. "UTF-16" becomes "utf16". A name Parse rejects, a null
             // result or a non-ASCII-compatible encoding also falls back to UTF-8.
             var name = oldEncoding.ToLowerInvariant().Replace("-", "").Replace("_", "");
-            var reader = TextEncodings.Parse(name);
-            return reader is { } read && TextEncodings.IsAsciiCompatible(read) ? TextEncodings.Get(read) : new UTF8Encoding(false);
+            return TextEncodings.Parse(name) is { } read && TextEncodings.IsAsciiCompatible(read) ? TextEncodings.Get(read) : new UTF8Encoding(false);
         }
         catch (ArgumentException) { return new UTF8Encoding(false); }
     }
@@ -245,7 +244,7 @@ public sealed class CompareReader
         => Number(oldText) is { } old && Number(newText) is { } newer && old != 0
             ? (newer - old) / Math.Abs(old) * 100 : null;
 
-    private static (long, long) High(string s)
+    private static (long, long) ParseRange(string s)
     {
         // Drops the leading sign character. A range without a comma, as in "+3", means a count of
         // 1. A malformed number makes long.Parse throw FormatException.

@@ -332,7 +332,7 @@ public static class CompareStore
         var u = UwvzInputs.Split(spec);
         // When Split recognises a container spec, its first part is the file and its second the
         // entry. Otherwise the whole spec is the path with no entry.
-        return Fingerprint(u?.Item1 ?? spec, u?.Item2, u is not null);
+        return Fingerprint(u?.File ?? spec, u?.Entry, u is not null);
     }
 
     /// <summary>
@@ -369,10 +369,10 @@ public static class CompareStore
             using var fs = new FileStream(real, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
             // The buffer is the smaller of 64 KiB and the file length. A 10-byte file gives a
             // 10-byte buffer, and an empty file hashes empty input.
-            var blocks = new byte[(int)Math.Min(65536L, fs.Length)];
-            fs.ReadExactly(blocks);
+            var head = new byte[(int)Math.Min(65536L, fs.Length)];
+            fs.ReadExactly(head);
             // Only the first 16 hex characters (8 bytes) of the SHA-256 are kept.
-            n["uwvzHeader"] = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(blocks))[..16];
+            n["uwvzHeader"] = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(head))[..16];
         }
         return n;
     }

@@ -308,9 +308,9 @@ uvc（UwVCmp）だけの機能:
         try
         {
             // .uwvz のテキストどうしで、キー比較・順序を問わない比較がなく、変換が要らなければ、同じブロックを飛ばす
-            if (FastText(cli, own) is var (olde, newe))
+            if (FastText(cli, own) is var (oldEntry, newEntry))
             {
-                return UwvzTextCommand.Run(cli, olde, newe, own);
+                return UwvzTextCommand.Run(cli, oldEntry, newEntry, own);
             }
 
             return Uvd.Cli.Program.Run(uvdArgs);
@@ -367,24 +367,24 @@ uvc（UwVCmp）だけの機能:
             return spec;
         }
 
-        // Split returns null for specs that are not .uwvz. A non-null Item2 means the spec already
+        // Split returns null for specs that are not .uwvz. A non-null Entry means the spec already
         // names an entry, so adding another is rejected.
         var parts = UwvzInputs.Split(spec);
-        if (parts is null || parts.Value.Item2 != null)
+        if (parts is null || parts.Value.Entry != null)
         {
             throw new ArgumentException("--file は .uwvz に付けます（収録ファイルを選ぶ）: " + spec);
         }
 
-        return UwvzInputs.Join(parts.Value.Item1, entry);
+        return UwvzInputs.Join(parts.Value.File, entry);
     }
 
     /// <summary>出力先の検査（差分・要約の書き出し先に、比べる .uwvz を渡してはならない）。</summary>
     private static void GuardOutputs(Uvd.Cli.CliArgs cli, string oldSpec, string newSpec)
     {
-        // Collects the archive path (Item1) of each .uwvz side. Plain-file sides give null and are
+        // Collects the archive path (File) of each .uwvz side. Plain-file sides give null and are
         // dropped.
         string?[] bad = new[] { oldSpec, newSpec }
-            .Select(s => UwvzInputs.Split(s)?.Item1).Where(p => p != null).ToArray();
+            .Select(s => UwvzInputs.Split(s)?.File).Where(p => p != null).ToArray();
         // "-" means the diff goes to standard output, so there is no file to check.
         OutputGuard.Check(cli.OutPath == "-" ? null : cli.OutPath, "差分（-o）", bad!);
         OutputGuard.Check(cli.JsonPath, "要約（-json）", bad!);
@@ -481,11 +481,11 @@ uvc（UwVCmp）だけの機能:
     internal static string[] ReplacePositionals(string[] rest, string oldSpec, string newSpec)
     {
         // Works on a clone, so the caller's array is left unchanged.
-        var new_ = (string[])rest.Clone();
+        var replaced = (string[])rest.Clone();
         int seen = 0;
-        for (int i = 0; i < new_.Length; i++)
+        for (int i = 0; i < replaced.Length; i++)
         {
-            string arg = new_[i];
+            string arg = replaced[i];
             if (WithValue.Contains(arg))
             {
                 i++; // 後ろの値は位置引数ではない
@@ -502,10 +502,10 @@ uvc（UwVCmp）だけの機能:
             // The first positional becomes oldSpec and every later one becomes newSpec. Example:
             // ["-o","d.txt","a","b"] skips -o and d.txt, then a becomes oldSpec and b becomes
             // newSpec.
-            new_[i] = seen++ == 0 ? oldSpec : newSpec;
+            replaced[i] = seen++ == 0 ? oldSpec : newSpec;
         }
 
-        return new_;
+        return replaced;
     }
 
     /// <summary>標準エラーへ出す文の「uvd: 」を「uvc: 」に直す。</summary>

@@ -120,14 +120,14 @@ internal sealed class UwvzInput : IDisposable
         var len = (int)(Layout.Offsets[i + 1] - s);
 
         // The rented array may be longer than len, so only its first len bytes are used.
-        var cmp = ArrayPool<byte>.Shared.Rent(len);
+        var compressed = ArrayPool<byte>.Shared.Rent(len);
         try
         {
             // ブロックは短い読みもあり得るので 1 回では終わらない
             var got = 0;
             while (got < len)
             {
-                var r = RandomAccess.Read(Handle, cmp.AsSpan(got, len - got), s + got);
+                var r = RandomAccess.Read(Handle, compressed.AsSpan(got, len - got), s + got);
                 if (r <= 0)
                 {
                     throw new EndOfStreamException(".uwvz が途中で切れています: " + Path);
@@ -137,7 +137,7 @@ internal sealed class UwvzInput : IDisposable
             }
 
             // checksum 確認は必ず展開より先
-            var h = XxHash3.HashToUInt64(cmp.AsSpan(0, len));
+            var h = XxHash3.HashToUInt64(compressed.AsSpan(0, len));
             if (h != Layout.Checksums[i])
             {
                 throw new InvalidDataException($".uwvz のブロック {i} が壊れています（checksum 不一致）: {Path}");
@@ -145,7 +145,7 @@ internal sealed class UwvzInput : IDisposable
 
             // dst must hold at least BlockSize bytes. Comparing the result with BlockLength
             // catches a block that unpacks to the wrong size.
-            var res = Dec.Value!.Unwrap(cmp.AsSpan(0, len), dst.AsSpan(0, BlockSize));
+            var res = Dec.Value!.Unwrap(compressed.AsSpan(0, len), dst.AsSpan(0, BlockSize));
             if (res != BlockLength(i))
             {
                 throw new InvalidDataException($".uwvz のブロック {i} の長さが合いません: {Path}");
@@ -157,7 +157,7 @@ internal sealed class UwvzInput : IDisposable
         }
         finally
         {
-            ArrayPool<byte>.Shared.Return(cmp);
+            ArrayPool<byte>.Shared.Return(compressed);
         }
     }
 

@@ -21,10 +21,10 @@ internal static class TextCommand
   /// </summary>
   public static int Run(CliArgs a)
   {
-    var old = InputFile.Probe(a.Positional[0]);
-    var inew = InputFile.Probe(a.Positional[1]);
-    var ts1 = old.AsText(a.Format.OldEncoding, a.Raw);
-    var ts2 = inew.AsText(a.Format.NewEncoding, a.Raw);
+    var oldFile = InputFile.Probe(a.Positional[0]);
+    var newFile = InputFile.Probe(a.Positional[1]);
+    var ts1 = oldFile.AsText(a.Format.OldEncoding, a.Raw);
+    var ts2 = newFile.AsText(a.Format.NewEncoding, a.Raw);
     bool toStdout = a.OutPath == "-";
     // 明細を標準出力へ流すときは、要約が混ざらないよう標準エラーへ出す
     var msg = toStdout ? Console.Error : Console.Out;
@@ -79,15 +79,15 @@ internal static class TextCommand
       HunkRecorder.Save(file, rec.Hunks);
       var savedResult = a.NewResult("text", file); savedResult.OldEncoding = r.OldEncoding; savedResult.NewEncoding = r.NewEncoding;
       // SaveIndex returns null when no index is stored, and that null is kept in the saved result.
-      savedResult.OldIndex = SaveIndex(old, r.OldRaw, r.OldLineStarts, r.OldLines, Path.Combine(a.ResultDir!, "old.idx"));
-      savedResult.NewIndex = SaveIndex(inew, r.NewRaw, r.NewLineStarts, r.NewLines, Path.Combine(a.ResultDir!, "new.idx"));
+      savedResult.OldIndex = SaveIndex(oldFile, r.OldRaw, r.OldLineStarts, r.OldLines, Path.Combine(a.ResultDir!, "old.idx"));
+      savedResult.NewIndex = SaveIndex(newFile, r.NewRaw, r.NewLineStarts, r.NewLines, Path.Combine(a.ResultDir!, "new.idx"));
     }
     // Ends the progress line that the callback kept redrawing.
     if (!a.Quiet) Console.Error.WriteLine();
-    msg.WriteLine($"旧 {r.OldLines:N0} 行（{Kind(old)}{r.OldEncoding}）／新 {r.NewLines:N0} 行（{Kind(inew)}{r.NewEncoding}）");
+    msg.WriteLine($"旧 {r.OldLines:N0} 行（{Kind(oldFile)}{r.OldEncoding}）／新 {r.NewLines:N0} 行（{Kind(newFile)}{r.NewEncoding}）");
     if (r.Transcoded)
       msg.WriteLine("  文字コードが違う（または UTF-16 の）ため、UTF-8 にそろえて比べた（差分の行も UTF-8）");
-    if (old.IsOffice || inew.IsOffice)
+    if (oldFile.IsOffice || newFile.IsOffice)
       msg.WriteLine("  Word・Excel・PDF は、取り出した文字を比べた（書式・図・数式は比べない）");
     msg.WriteLine(r.Same
       ? "同じ"
@@ -101,7 +101,7 @@ internal static class TextCommand
     // counts are written as plain numbers.
     if (a.JsonPath != null)
       OutputGuard.WriteAllText(a.JsonPath, "{"
-        + $"\"old\":{Program.J(old.Path)},\"new\":{Program.J(inew.Path)},\"mode\":\"text\",\"oldKind\":{Program.J(old.KindName)},\"newKind\":{Program.J(inew.KindName)},"
+        + $"\"old\":{Program.J(oldFile.Path)},\"new\":{Program.J(newFile.Path)},\"mode\":\"text\",\"oldKind\":{Program.J(oldFile.KindName)},\"newKind\":{Program.J(newFile.KindName)},"
         + $"\"oldEncoding\":{Program.J(r.OldEncoding)},\"newEncoding\":{Program.J(r.NewEncoding)},\"transcoded\":{(r.Transcoded ? "true" : "false")},"
         + $"\"oldLines\":{r.OldLines},\"newLines\":{r.NewLines},\"equal\":{r.EqualLines},\"deleted\":{r.DeletedLines},\"inserted\":{r.InsertedLines},"
         + $"\"changes\":{r.Changes},\"hunks\":{hunks},\"fallbacks\":{r.Fallbacks},\"peakWindowLines\":{r.PeakWindowLines},\"skippedLines\":{r.SkippedLines},\"totalSec\":{Program.F(r.Total.TotalSeconds)}"
@@ -122,8 +122,8 @@ internal static class TextCommand
       n = hs.ReadAtLeast(head, 4, false);
     // A leading UTF-8 byte order mark (EF BB BF) gives 3, and anything else, including files under
     // three bytes, gives 0. The value is passed to FromStarts.
-    int isz = (n >= 3 && head[0] == 0xEF && head[1] == 0xBB && head[2] == 0xBF) ? 3 : 0;
-    LineIndex.FromStarts(f.Path, starts, lines, isz).Save(file);
+    int bomLength = (n >= 3 && head[0] == 0xEF && head[1] == 0xBB && head[2] == 0xBF) ? 3 : 0;
+    LineIndex.FromStarts(f.Path, starts, lines, bomLength).Save(file);
     return file;
   }
 
@@ -162,12 +162,12 @@ internal static class TextCommand
 
   /// <summary>要約を出さずに比べ、明細をファイルへ書く</summary>
   /// <returns>異なっていれば true（明細を <paramref name="outPath"/> へ書く）</returns>
-  internal static bool DiffQuiet(CliArgs a, InputFile io, InputFile inew, string outPath)
+  internal static bool DiffQuiet(CliArgs a, InputFile oldFile, InputFile newFile, string outPath)
   {
-    var ts1 = io.AsText(a.Format.OldEncoding, a.Raw);
-    var ts2 = inew.AsText(a.Format.NewEncoding, a.Raw);
+    var ts1 = oldFile.AsText(a.Format.OldEncoding, a.Raw);
+    var ts2 = newFile.AsText(a.Format.NewEncoding, a.Raw);
     // The output path is checked against both input paths before the output file is created.
-    OutputGuard.Check(outPath, "明細", new[] { io.Path, inew.Path });
+    OutputGuard.Check(outPath, "明細", new[] { oldFile.Path, newFile.Path });
     using var stream = OutputGuard.SafeFile.Create(outPath, 1048576);
     using var unified = new UnifiedDiffWriter(stream, ts1, ts2, a.Context, TempPath(a));
     var eng = new TextDiffEngine(Options(a, null));

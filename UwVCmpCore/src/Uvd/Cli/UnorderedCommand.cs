@@ -23,7 +23,7 @@ internal static class UnorderedCommand
         bool transcode = TextInput.NeedsTranscode(ts1, ts2);
         bool cp932 = !transcode && ts1.Encoding == FileEncoding.Cp932;
         var compare = TextCommand.Options(a, null).Compare;
-        var text = transcode ? new UTF8Encoding(false) : TextEncodings.Get(ts1.Encoding);
+        var encoding = transcode ? new UTF8Encoding(false) : TextEncodings.Get(ts1.Encoding);
 
         // Lines of each side per hash: [old, new].
         var counts = new Dictionary<ulong, long[]>();
@@ -55,7 +55,7 @@ internal static class UnorderedCommand
                     Lines(input, side == 1, (no, line, h) =>
                     {
                         if (++CollectionsMarshal.GetValueRefOrAddDefault(seen, h, out _) <= counts[h][1 - side]) return;
-                        string t = text.GetString(line.Length > 0 && line[^1] == '\r' ? line[..^1] : line);
+                        string t = encoding.GetString(line.Length > 0 && line[^1] == '\r' ? line[..^1] : line);
                         csv.Row(side == 0 ? ["削除", no.ToString(), "", t, ""] : ["追加", no.ToString(), "", "", t]);
                     });
                 }
