@@ -328,9 +328,9 @@ public sealed class UvcTools
         }
 
         CompareEntry entry;
-        var oldErr = new StringWriter();
+        var captured = new StringWriter();
         var saved = Console.Error;
-        Console.SetError(oldErr);
+        Console.SetError(captured);
         try
         {
             entry = CompareStore.Run(cli.ToArray(), new UvcCli.Own(), _env,
@@ -338,7 +338,7 @@ public sealed class UvcTools
         }
         catch (InvalidOperationException)
         {
-            var msg = oldErr.ToString()
+            var msg = captured.ToString()
                 .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .LastOrDefault() ?? "比べられませんでした";
             throw new ArgumentException(
@@ -549,7 +549,7 @@ public sealed class UvcTools
         long added = 0, deleted = 0, cells = 0;
         var changedRows = new HashSet<string>(StringComparer.Ordinal);
         var groups = new Dictionary<string, long[]>(StringComparer.Ordinal);   // [added, deleted, changedCells]
-        var thCounts = thresholds.ToDictionary(t => t.Column, _ => new List<(double Pct, TableChange Row)>(), StringComparer.Ordinal);
+        var thHits = thresholds.ToDictionary(t => t.Column, _ => new List<(double Pct, TableChange Row)>(), StringComparer.Ordinal);
         var thTotal = thresholds.ToDictionary(t => t.Column, _ => 0L, StringComparer.Ordinal);
 
         long oldValueZero = 0, notNumeric = 0;
@@ -612,12 +612,12 @@ public sealed class UvcTools
                         if (t.Column == row.Column && Math.Abs(pct) >= t.Percent)
                         {
                             thTotal[t.Column]++;
-                            var lsOfC = thCounts[t.Column];
-                            lsOfC.Add((pct, row));
-                            if (lsOfC.Count > top * 4)       // メモリ上限（上位に入らないものを持ち続けない）
+                            var hits = thHits[t.Column];
+                            hits.Add((pct, row));
+                            if (hits.Count > top * 4)       // メモリ上限（上位に入らないものを持ち続けない）
                             {
-                                lsOfC.Sort((x, y) => Math.Abs(y.Pct).CompareTo(Math.Abs(x.Pct)));
-                                lsOfC.RemoveRange(top, lsOfC.Count - top);
+                                hits.Sort((x, y) => Math.Abs(y.Pct).CompareTo(Math.Abs(x.Pct)));
+                                hits.RemoveRange(top, hits.Count - top);
                             }
                         }
                 }
@@ -660,7 +660,7 @@ public sealed class UvcTools
             foreach (var t in thresholds)
             {
                 var topArr = new JsonArray();
-                foreach (var (pct, row) in thCounts[t.Column].OrderByDescending(x => Math.Abs(x.Pct)).Take(top))
+                foreach (var (pct, row) in thHits[t.Column].OrderByDescending(x => Math.Abs(x.Pct)).Take(top))
                     topArr.Add(Item(reader, row, pct));
                 thArr.Add(new JsonObject
                 {
@@ -710,7 +710,7 @@ public sealed class UvcTools
             while (offset + groupArr.Count < groups.Count && groupArr.Count > 0)
             {
                 o["nextOffset"] = offset + groupArr.Count;
-                McpCursor.Attach(o, "uvc_summary", arguments, ("offset", (long)(offset + groupArr.Count)));
+                McpCursor.Attach(o, "uvc_summary", arguments, ("offset", offset + groupArr.Count));
                 if (Size(o) <= _limits.MaxBytes)
                     break;
                 groupArr.RemoveAt(groupArr.Count - 1);
@@ -819,7 +819,7 @@ public sealed class UvcTools
                     {
                         if (chunkLines > 0 || budget <= 0)
                             break;
-                        text = CutToBytes(text, (int)budget);
+                        text = CutToBytes(text, budget);
                         textTruncated = true;
                     }
                     linesLeft--;
