@@ -81,14 +81,14 @@ public sealed class CommandLineWindow : Window
             TextWrapping = TextWrapping.Wrap,
         };
 
-        var grid = new DockPanel { Margin = new Thickness(14) };
+        var root = new DockPanel { Margin = new Thickness(14) };
         var head = new StackPanel { Spacing = 8 };
         head.Children.Add(dock);
         head.Children.Add(_hint);
         DockPanel.SetDock(head, Dock.Top);
-        grid.Children.Add(head);
-        grid.Children.Add(new ScrollViewer { Content = _output, Margin = new Thickness(0, 10, 0, 0) });
-        Content = grid;
+        root.Children.Add(head);
+        root.Children.Add(new ScrollViewer { Content = _output, Margin = new Thickness(0, 10, 0, 0) });
+        Content = root;
         Texts();
         Loc.Changed += Texts;
         // The handler is removed on close, so a closed window stops reacting to language changes.

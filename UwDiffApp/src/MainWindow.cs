@@ -218,7 +218,7 @@ public sealed class MainWindow : Window
             // A cancelled picker or a folder without a local path leaves the box unchanged.
             if (folders.Count > 0 && folders[0].TryGetLocalPath() is { } p) box.Text = p;
         };
-        foreach (var (c, col) in new[] { ((Control)label, 0), ((Control)box, 1), (file, 2), (folder, 3) })
+        foreach (var (c, col) in new[] { ((Control)label, 0), (box, 1), (file, 2), (folder, 3) })
         {
             Grid.SetRow(c, row); Grid.SetColumn(c, col);
             g.Children.Add(c);
@@ -288,12 +288,12 @@ public sealed class MainWindow : Window
     /// <summary>
     /// Wraps the key in a function so the title can be looked up again on each language change.
     /// </summary>
-    NativeMenuItem Item(string key, Action click, Key? key2 = null, KeyModifiers mods = KeyModifiers.None)
-        => Item(() => Brand.T(key), click, key2, mods);
-    NativeMenuItem Item(Func<string> text, Action click, Key? key2 = null, KeyModifiers mods = KeyModifiers.None)
+    NativeMenuItem Item(string key, Action click, Key? shortcut = null, KeyModifiers mods = KeyModifiers.None)
+        => Item(() => Brand.T(key), click, shortcut, mods);
+    NativeMenuItem Item(Func<string> text, Action click, Key? shortcut = null, KeyModifiers mods = KeyModifiers.None)
     {
         var m = new NativeMenuItem(text()); m.Click += (_, _) => click();
-        if (key2 is { } k) m.Gesture = new KeyGesture(k, mods);
+        if (shortcut is { } k) m.Gesture = new KeyGesture(k, mods);
         // Registered so BuildMenus can later retitle this item.
         _menuTexts.Add((m, text));
         return m;

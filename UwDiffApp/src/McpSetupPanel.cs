@@ -257,7 +257,6 @@ public sealed class McpSetupPanel : UserControl
         var foldersHeader = Header(T("許可フォルダ", "Allowed folders"));
         ToolTip.SetTip(foldersHeader, folderTip);
 
-        var manualButton = _manual;
         _manual.Content = T("手で設定する（設定を写す）…", "Set Up by Hand (Copy Config)…");
         ToolTip.SetTip(_manual, T(
             "上に無い AI ツール（Cursor など）では、設定ファイルに貼る文をここで作って写せます（スキルは入りません）。",
@@ -280,7 +279,7 @@ public sealed class McpSetupPanel : UserControl
                 buttons,
                 foldersHeader,
                 folders,
-                manualButton,
+                _manual,
             },
         };
         var outputHeader = Header(T("結果", "Output"));

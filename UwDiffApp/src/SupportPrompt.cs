@@ -89,7 +89,7 @@ public static class SupportPrompt
         if (season != 0 && s.LastSeasonYear != season) return SupportPromptKind.Season;
         // Outside a new season there are only two regular prompts: First when none has been shown,
         // Reminder after one, and None from then on.
-        return s.ShownCount < 2
+        return s.ShownCount < MaxFirstPrompts
             ? s.ShownCount == 0 ? SupportPromptKind.First : SupportPromptKind.Reminder
             : SupportPromptKind.None;
     }

@@ -169,11 +169,11 @@ public sealed class FolderDiffView : DockPanel, IResultView
         _visible = visible.ToArray();
         _list.ItemsSource = new VirtualList<FolderRow>(_visible.Length, j => new FolderRow { Cells = _index.Row(_visible[j]) });
         // 件数は絞りに関わらず全行から数える
-        int same = _index.Kinds.Count(x => x == "同じ"), diff = _index.Kinds.Count(x => x == "違う"), one = _index.Kinds.Count(x => x == "旧だけ"), add = _index.Kinds.Count(x => x == "新だけ"), na = _index.Kinds.Count(x => x == "比べられない");
+        int same = _index.Kinds.Count(x => x == "同じ"), diff = _index.Kinds.Count(x => x == "違う"), onlyOld = _index.Kinds.Count(x => x == "旧だけ"), onlyNew = _index.Kinds.Count(x => x == "新だけ"), notComparable = _index.Kinds.Count(x => x == "比べられない");
         // The argument order is only-old, only-new, different, same; the not-comparable count is
         // added only when such rows exist.
-        string counts = Loc.F("FolderSummary", one, add, diff, same);
-        _summary.Text = na > 0 ? Loc.F("FolderSummaryNotComparable", counts, na) : counts;
+        string counts = Loc.F("FolderSummary", onlyOld, onlyNew, diff, same);
+        _summary.Text = notComparable > 0 ? Loc.F("FolderSummaryNotComparable", counts, notComparable) : counts;
     }
 
     private int[] _visible = [];

@@ -73,8 +73,7 @@ public sealed class DisplayFile
             // agree.
             if (encoding is { } requested)
             {
-                FileEncoding mark = actual;
-                if (requested != mark)
+                if (requested != actual)
                 {
                     // The requested encoding differs from the detected one: skip its
                     // byte order mark only when the file starts with it.
